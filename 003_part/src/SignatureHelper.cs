@@ -1,0 +1,129 @@
+using System;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using Security.Cryptography;
+using Security.Cryptography.X509Certificates;
+using System.Security.Cryptography.Pkcs;
+using Org.BouncyCastle.Cms;
+using System.Security.Cryptography.Xml;
+
+public class SignatureHelper
+{
+    //Get info about the csp provider of the certificate
+    public static String GetCSPName(X509Certificate2 cert)
+    {
+        if (cert.HasCngKey())
+        {
+            try
+            {
+                using (CngKey key = cert.GetCngPrivateKey())
+                {
+                    using(RSACng rsacng = new RSACng(key))
+                    {
+                        return rsacng.Provider.ToString() + " (CNG private key)";
+                    }
+                }
+            }
+            catch
+            {
+                return "CNG private key info cannot be obtained.";
+            }
+        }
+        else
+        {
+            RSACryptoServiceProvider prov = new RSACryptoServiceProvider();
+            try
+            {
+                if (cert.HasPrivateKey)
+                {                   
+                    prov = cert.PrivateKey as RSACryptoServiceProvider;                   
+                    return prov.CspKeyContainerInfo.ProviderName + "<br><b>Is a hardware device:</b> " 
+                       + prov.CspKeyContainerInfo.HardwareDevice + "; <b>The key can be exported:</b> " + prov.CspKeyContainerInfo.Exportable;                  
+                }
+                else return null;
+            }
+            catch
+            {
+                return null;
+            }
+        }
+       
+    }
+
+    // SIGN
+    public static Byte[] GetSignature(Byte[] message, X509Certificate2 certificate, String algorithmOID)
+    {
+        Oid algorithm = new Oid(algorithmOID);
+        CngKey key;
+        RSACng rsacng;
+
+        if (certificate.HasCngKey())
+        {
+            try
+            {
+                using (key = certificate.GetCngPrivateKey())
+                using(rsacng = new RSACng(key) )
+                {                   
+                    rsacng.SignatureHashAlgorithm = CngAlgorithm.Sha1;
+                    if (algorithmOID == "1.2.840.113549.2.5") rsacng.SignatureHashAlgorithm = CngAlgorithm.MD5;
+                    if (algorithmOID == "1.3.14.3.2.26") rsacng.SignatureHashAlgorithm = CngAlgorithm.Sha1;
+                    if (algorithmOID == "2.16.840.1.101.3.4.2.1") rsacng.SignatureHashAlgorithm = CngAlgorithm.Sha256;
+                    if (algorithmOID == "2.16.840.1.101.3.4.2.2") rsacng.SignatureHashAlgorithm = CngAlgorithm.Sha384;
+                    if (algorithmOID == "2.16.840.1.101.3.4.2.3") rsacng.SignatureHashAlgorithm = CngAlgorithm.Sha512;
+                   
+                    return rsacng.SignData(message);
+                }
+            }
+            catch (Exception e)
+            {
+                throw new CryptographicException("Digital signature cannot be created using a CNG certificate: " + e.Message);
+            }
+        }
+        else
+        {
+            RSACryptoServiceProvider rsaCrypto = new RSACryptoServiceProvider();
+            try
+            {          
+                rsaCrypto = certificate.PrivateKey as RSACryptoServiceProvider;
+
+                return rsaCrypto.SignData(message, (String)algorithm.Value);
+            }
+            catch (Exception e)
+            {
+                try
+                {
+                    ContentInfo contentInfo = new ContentInfo(message);
+                    SignedCms signedCms = new SignedCms(contentInfo, true); 
+                    CmsSigner cmsSigner = new CmsSigner(certificate);
+                    cmsSigner.IncludeOption = X509IncludeOption.None;
+                    cmsSigner.DigestAlgorithm = new Oid(algorithm);
+                    signedCms.ComputeSignature(cmsSigner, false);
+
+                    Byte[] overXades = signedCms.Encode();
+
+                    Org.BouncyCastle.Cms.CmsSignedData bcSignedData = new Org.BouncyCastle.Cms.CmsSignedData(overXades);
+
+                    Org.BouncyCastle.Cms.SignerInformationStore bcSigners = bcSignedData.GetSignerInfos();
+
+                    Byte[] signature = null;
+
+                    Org.BouncyCastle.Cms.SignerInformation bcSigner=null;
+
+                    foreach (Org.BouncyCastle.Cms.SignerInformation signer in bcSigners.GetSigners())
+                    {
+                        bcSigner = signer;
+                        break;
+                    }
+
+                    signature = bcSigner.GetSignature();
+
+                    return signature;
+                }
+                catch (Exception e1)
+                {
+                    throw new CryptographicException("Digital signature cannot be created: " + e.Message + "; " + e1.Message);
+                }
+            } 
+        }
+    }
+}
