@@ -14,7 +14,6 @@ using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Crypto.Operators;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Parameters;
-using Org.BouncyCastle.Collections;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Cms;
 using Org.BouncyCastle.Tsp;

@@ -1,4 +1,5 @@
 using System;
+using X509;
 using System.Linq;
 using System.Web;
 using System.Web.Security;
@@ -18,7 +19,6 @@ using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Crypto.Operators;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Parameters;
-using Org.BouncyCastle.Collections;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Cms;
 using Org.BouncyCastle.Tsp;

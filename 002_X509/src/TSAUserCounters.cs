@@ -1,4 +1,5 @@
 using System;
+using X509;
 using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;

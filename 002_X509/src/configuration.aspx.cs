@@ -2,6 +2,7 @@ using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Tsp;
 using System;
+using X509;
 using System.IO;
 using System.Net;
 using System.Security.Cryptography;
@@ -732,7 +733,7 @@ public class Configuration : System.Web.UI.Page
             if (_settings.CertificateLocation == DigitalCertificateLocation.microsoftStore || _settings.CertificateLocation == DigitalCertificateLocation.pfxFile)
             {
                 // Test signature
-                SignatureHelper.GetSignature(dataToBeSign, certificate, new Oid("SHA256"));
+                SignatureHelper.GetSignature(dataToBeSign, certificate, new Oid("SHA256").Value);
                 Helper.ShowMessage(LabelInfo, false, "Digital signature was performed correctly with the current Timestamping certificate.");
 
                 // Test Timestamping

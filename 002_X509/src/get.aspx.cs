@@ -1,4 +1,5 @@
 using System;
+using X509;
 using System.Collections;
 using System.Data;
 using System.Linq;

@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Security.Cryptography;
 using Security.Cryptography.X509Certificates;
+using RSACng = Security.Cryptography.RSACng;
 using System.Security.Cryptography.Pkcs;
 using Org.BouncyCastle.Cms;
 using System.Security.Cryptography.Xml;
@@ -125,5 +126,23 @@ public class SignatureHelper
                 }
             } 
         }
+    }
+
+    // Signs a test message on the PKCS#11 device with the certificate's key and checks the signature
+    // with the certificate's public key; throws with the reason when the device, slot, PIN or key fails.
+    public static void TestPkcs11Connection(string driverPath, int slot, string pin, X509Certificate2 certificate)
+    {
+        Byte[] message = System.Text.Encoding.UTF8.GetBytes("PKCS#11 connection test");
+        ExternalSignature externalSignature = new ExternalSignature(driverPath, pin, slot);
+        externalSignature.PKCS11SignatureCertificate = certificate;
+        Byte[] signature = externalSignature.ApplySignature(message, new Oid("2.16.840.1.101.3.4.2.1"));
+
+        Org.BouncyCastle.Crypto.AsymmetricKeyParameter publicKey = new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(certificate.RawData).GetPublicKey();
+        Org.BouncyCastle.Crypto.ISigner verifier = Org.BouncyCastle.Security.SignerUtilities.GetSigner(
+            publicKey is Org.BouncyCastle.Crypto.Parameters.ECPublicKeyParameters ? "SHA256WITHECDSA" : "SHA256WITHRSA");
+        verifier.Init(false, publicKey);
+        verifier.BlockUpdate(message, 0, message.Length);
+        if (!verifier.VerifySignature(signature))
+            throw new CryptographicException("The signature made on the PKCS#11 device does not match the certificate's public key.");
     }
 }
