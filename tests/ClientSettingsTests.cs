@@ -35,6 +35,8 @@ namespace Security.Tests
                 Control<CheckBox>(first, "checkBoxIncludeNonce").Checked = true;
                 Control<ComboBox>(first, "comboBoxHashAlgorithm").SelectedIndex = 2;
                 Click(first, "buttonQuit_Click");
+                // Exit asks the message loop to end; let that request go so later dialogs run.
+                Application.DoEvents();
             }
             Assert.NotNull(Registry.CurrentUser.OpenSubKey("Software\\Secure Soft\\RalraLin"));
 

@@ -16,7 +16,7 @@ public static class TSASettingsCache
 
     public static TSASettings Get()
     {
-        string configFile = HostingEnvironment.MapPath("~\\" + Helper._CONFIG_FILE_);
+        string configFile = HostingEnvironment.MapPath("~/" + Helper._CONFIG_FILE_);
 
         lock (_sync)
         {
@@ -87,13 +87,13 @@ public static class TSACertificateCache
         {
             long configTicks = 0;
             // A missing config file gives 0 ticks, which still forms a valid key.
-            try { configTicks = File.GetLastWriteTimeUtc(HostingEnvironment.MapPath("~\\" + Helper._CONFIG_FILE_)).Ticks; } catch { }
+            try { configTicks = File.GetLastWriteTimeUtc(HostingEnvironment.MapPath("~/" + Helper._CONFIG_FILE_)).Ticks; } catch { }
 
             string chainFlag = settings.IncludeWholeChain ? "1" : "0";
 
             if (settings.CertificateLocation == DigitalCertificateLocation.pfxFile)
             {
-                string pfxPath = HostingEnvironment.MapPath("~\\" + Helper._PFX_PATH_ + settings.PFXFileName);
+                string pfxPath = HostingEnvironment.MapPath("~/" + Helper._PFX_PATH_ + settings.PFXFileName);
                 long pfxTicks = 0;
                 try { pfxTicks = File.GetLastWriteTimeUtc(pfxPath).Ticks; } catch { }
                 // Key layout example:
@@ -103,7 +103,7 @@ public static class TSACertificateCache
             }
             else if (settings.CertificateLocation == DigitalCertificateLocation.pkcs11)
             {
-                string p11Path = HostingEnvironment.MapPath("~\\" + Helper._PFX_PATH_ + settings.PKCS11CertificateFile);
+                string p11Path = HostingEnvironment.MapPath("~/" + Helper._PFX_PATH_ + settings.PKCS11CertificateFile);
                 long p11Ticks = 0;
                 try { p11Ticks = File.GetLastWriteTimeUtc(p11Path).Ticks; } catch { }
                 return "pkcs11|" + p11Path + "|" + p11Ticks + "|" + configTicks + "|" + chainFlag;
@@ -148,11 +148,11 @@ public static class TSACertificateCache
             }
             else if (settings.CertificateLocation == DigitalCertificateLocation.pfxFile)
             {
-                x509cert = LoadCertificate(File.ReadAllBytes(HostingEnvironment.MapPath("~\\" + Helper._PFX_PATH_ + settings.PFXFileName)), settings.PFXPassword);
+                x509cert = LoadCertificate(File.ReadAllBytes(HostingEnvironment.MapPath("~/" + Helper._PFX_PATH_ + settings.PFXFileName)), settings.PFXPassword);
             }
             else if (settings.CertificateLocation == DigitalCertificateLocation.pkcs11)
             {
-                x509cert = new X509Certificate2(File.ReadAllBytes(HostingEnvironment.MapPath("~\\" + Helper._PFX_PATH_ + settings.PKCS11CertificateFile)));
+                x509cert = new X509Certificate2(File.ReadAllBytes(HostingEnvironment.MapPath("~/" + Helper._PFX_PATH_ + settings.PKCS11CertificateFile)));
                 _pkcs11Signature = new ExternalSignature(settings.PKCS11DriverPath, settings.PKCS11Pin, settings.PKCS11SlotNumber);
                 _pkcs11Signature.PKCS11SignatureCertificate = x509cert;
             }
@@ -203,7 +203,7 @@ public static class TSACertificateCache
         {
             X509Certificate2Collection certChain = null;
             if (settings.CertificateLocation == DigitalCertificateLocation.pfxFile)
-                certChain = ImportChainFromPfx(HostingEnvironment.MapPath("~\\" + Helper._PFX_PATH_ + settings.PFXFileName), settings.PFXPassword);
+                certChain = ImportChainFromPfx(HostingEnvironment.MapPath("~/" + Helper._PFX_PATH_ + settings.PFXFileName), settings.PFXPassword);
             else
                 certChain = BuildChainFromCert(tsaCert);
 

@@ -1,6 +1,7 @@
 // Stand-in for the product's own BouncyCastle build: a TimeStampResponseGenerator over the
 // TimeStampTokenGenerator stand-in, with AddStatusStringOperationOkay and the qcStatements extension
-// that TimeStampRequest.IncludeQcStatements asks for. The work is handed on to the package's generator.
+// that TimeStampRequest.IncludeQcStatements asks for. The token and the failure responses come from
+// the package's generators.
 extern alias BC;
 
 using System;
@@ -8,9 +9,9 @@ using System.Collections;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.Cmp;
 using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Asn1.Tsp;
 using Org.BouncyCastle.Asn1.X509.Qualified;
 using Org.BouncyCastle.Math;
-using Org.BouncyCastle.Utilities.Date;
 
 namespace Org.BouncyCastle.Tsp
 {
@@ -41,14 +42,18 @@ namespace Org.BouncyCastle.Tsp
                 extensions = new X509Extensions((IDictionary)qcStatements);
             }
 
-            BC::Org.BouncyCastle.Tsp.TimeStampResponseGenerator generator = new BC::Org.BouncyCastle.Tsp.TimeStampResponseGenerator(tokenGenerator.Build(), acceptedAlgorithms);
             try
             {
-                return generator.GenerateGrantedResponse(request, serialNumber, new DateTimeObject(genTime), AddStatusStringOperationOkay ? "Operation Okay" : null, extensions);
+                ((BC::Org.BouncyCastle.Tsp.TimeStampRequest)request).Validate(acceptedAlgorithms, null, null);
+                TimeStampToken token = tokenGenerator.Build().Generate(request, serialNumber, genTime, extensions);
+                PkiStatusInfo status = AddStatusStringOperationOkay
+                    ? new PkiStatusInfo((int)PkiStatus.Granted, new PkiFreeText(new DerUtf8String("Operation Okay")))
+                    : new PkiStatusInfo((int)PkiStatus.Granted);
+                return new TimeStampResponse(new TimeStampResp(status, token.ToCmsSignedData().ContentInfo));
             }
             catch (TspValidationException e)
             {
-                return generator.GenerateFailResponse(PkiStatus.Rejection, e.FailureCode, e.Message);
+                return GenerateFailResponse(PkiStatus.Rejection, e.FailureCode, e.Message);
             }
         }
 

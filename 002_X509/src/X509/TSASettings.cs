@@ -48,14 +48,14 @@ namespace X509
         public TSASettings(){
             // Creating settings when no config file exists writes one with the field defaults, so
             // the first read finds a file.
-            if (!File.Exists(HostingEnvironment.MapPath("~\\" + Helper._CONFIG_FILE_)))
+            if (!File.Exists(HostingEnvironment.MapPath("~/" + Helper._CONFIG_FILE_)))
                 SaveConfiguration();
         }
 
         #region public methods
         public void ReadConfiguration(){
             try{
-                XMLConfig xmlconfig = new XMLConfig(HostingEnvironment.MapPath("~\\" + Helper._CONFIG_FILE_), Helper._GENERAL_PASSWD_);
+                XMLConfig xmlconfig = new XMLConfig(HostingEnvironment.MapPath("~/" + Helper._CONFIG_FILE_), Helper._GENERAL_PASSWD_);
                 xmlconfig.ReadConfiguration();
                 CertificateStore = xmlconfig.GetConfigValue("CertificateStore");
                 CertificateThumbprint = xmlconfig.GetConfigValue("CertificateThumbprint");
@@ -96,7 +96,7 @@ namespace X509
 
         public void SaveConfiguration(){
             try{
-                XMLConfig xmlconfig = new XMLConfig(HostingEnvironment.MapPath("~\\" + Helper._CONFIG_FILE_), Helper._GENERAL_PASSWD_);
+                XMLConfig xmlconfig = new XMLConfig(HostingEnvironment.MapPath("~/" + Helper._CONFIG_FILE_), Helper._GENERAL_PASSWD_);
                 // Any store value other than "0" is saved as "1", matching how LoadFromStore reads
                 // it.
                 if(CertificateStore == "0")
