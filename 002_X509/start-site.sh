@@ -9,6 +9,8 @@ port="${1:-8080}"
 site="$(cd "${2:-$here/src}" && pwd)"
 run="${RUN_DIR:-/tmp/security-site-$port}"
 mkdir -p "$run"
+# Mono's certificate store of the user running the site (Current User / My), which Windows always has.
+mkdir -p "$HOME/.config/.mono/certs/My"
 fastcgi_port="$(python3 -c 'import socket; s = socket.socket(); s.bind(("127.0.0.1", 0)); print(s.getsockname()[1])')"
 
 MONO_IOMAP=all nohup fastcgi-mono-server4 /applications=/:"$site" /socket=tcp:127.0.0.1:"$fastcgi_port" \
