@@ -165,6 +165,7 @@ namespace Security.Tests
             page.Post("ButtonExportList");
             Assert.StartsWith("application/CSV", page.ContentType);
             Assert.StartsWith("No.,Username,Requests,Maximum,Creation Date,Is Active\r\n\"1\",\"dave\",\"0\",\"0\",", page.Html);
+            Assert.EndsWith(",\"Inactive\"\r\n", page.Html);
 
             page.Get(site.Url("Users.aspx")).PostBack(LinkTarget(page, "LinkButtonDelete"));
             Assert.Equal("The user dave was deleted successfully.", page.Post("ButtonAddChange").Text("LabelInfo"));

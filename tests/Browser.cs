@@ -15,6 +15,7 @@ namespace Security.Tests
     {
         private readonly CookieContainer cookies = new CookieContainer();
         public string Html;
+        public byte[] Bytes;
         public string ContentType;
         public Uri Address;
 
@@ -91,11 +92,13 @@ namespace Security.Tests
         {
             request.CookieContainer = cookies;
             using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
-            using (StreamReader reader = new StreamReader(response.GetResponseStream()))
+            using (MemoryStream body = new MemoryStream())
             {
+                response.GetResponseStream().CopyTo(body);
                 Address = response.ResponseUri;
                 ContentType = response.ContentType;
-                Html = reader.ReadToEnd();
+                Bytes = body.ToArray();
+                Html = Encoding.UTF8.GetString(Bytes);
             }
             return this;
         }

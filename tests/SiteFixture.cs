@@ -24,6 +24,7 @@ namespace Security.Tests
         public readonly string Site;
         public readonly int Port;
         public readonly TestCertificate Tsa;
+        public readonly string SoftHsmConfig;
         private readonly string run;
         private int writes;
 
@@ -39,6 +40,15 @@ namespace Security.Tests
             Copy(Path.Combine(repo, "002_X509", "src"), Site);
             Directory.CreateDirectory(Path.Combine(Site, "App_Data"));
 
+            // The site's PKCS#11 device is a SoftHSM2 token folder of this run; its certificate store
+            // is Mono's, under the tests' own home (test.runsettings), emptied here.
+            Directory.CreateDirectory(Path.Combine(Root, "tokens"));
+            SoftHsmConfig = Path.Combine(Root, "softhsm2.conf");
+            File.WriteAllText(SoftHsmConfig, "directories.tokendir = " + Path.Combine(Root, "tokens") + "\n");
+            string monoStore = Path.Combine(Environment.GetEnvironmentVariable("HOME"), ".config", ".mono");
+            if (monoStore.StartsWith("/tmp/security-tests-home/") && Directory.Exists(monoStore))
+                Directory.Delete(monoStore, true);
+
             Tsa = TestCertificate.Make("CN=Test TSA", null, null);
             File.WriteAllBytes(Data("tsa.pfx"), Tsa.Pfx(PfxPassword));
             Configure();
@@ -51,6 +61,7 @@ namespace Security.Tests
             ProcessStartInfo start = new ProcessStartInfo("bash", "\"" + Path.Combine(repo, "002_X509", "start-site.sh") + "\" " + Port + " \"" + Site + "\"");
             start.UseShellExecute = false;
             start.EnvironmentVariables["RUN_DIR"] = run;
+            start.EnvironmentVariables["SOFTHSM2_CONF"] = SoftHsmConfig;
             using (Process script = Process.Start(start))
             {
                 script.WaitForExit();
@@ -94,6 +105,24 @@ namespace Security.Tests
                 File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
             foreach (string folder in Directory.GetDirectories(from))
                 Copy(folder, Path.Combine(to, Path.GetFileName(folder)));
+        }
+
+        // Runs a command of the host (softhsm2-util, pkcs11-tool, certmgr) with the site's SoftHSM2 folder.
+        public string Run(string file, string arguments)
+        {
+            ProcessStartInfo start = new ProcessStartInfo(file, arguments);
+            start.UseShellExecute = false;
+            start.RedirectStandardOutput = true;
+            start.RedirectStandardError = true;
+            start.EnvironmentVariables["SOFTHSM2_CONF"] = SoftHsmConfig;
+            using (Process process = Process.Start(start))
+            {
+                string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+                process.WaitForExit();
+                if (process.ExitCode != 0)
+                    throw new Exception(file + " " + arguments + ": " + output);
+                return output;
+            }
         }
 
         public string Data(string name)

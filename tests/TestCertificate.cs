@@ -1,9 +1,11 @@
 using System.Collections;
 using System.IO;
+using Org.BouncyCastle.Asn1.Sec;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Security;
@@ -21,10 +23,19 @@ namespace Security.Tests
         public AsymmetricCipherKeyPair Key;
         public TestCertificate Issuer;
 
-        public static TestCertificate Make(string subject, TestCertificate issuer, string crlUrl, bool timeStamping = true)
+        public static TestCertificate Make(string subject, TestCertificate issuer, string crlUrl, bool timeStamping = true, bool ec = false)
         {
-            RsaKeyPairGenerator keys = new RsaKeyPairGenerator();
-            keys.Init(new KeyGenerationParameters(Random, 2048));
+            IAsymmetricCipherKeyPairGenerator keys;
+            if (ec)
+            {
+                keys = new ECKeyPairGenerator("EC");
+                keys.Init(new ECKeyGenerationParameters(SecObjectIdentifiers.SecP256r1, Random));
+            }
+            else
+            {
+                keys = new RsaKeyPairGenerator();
+                keys.Init(new KeyGenerationParameters(Random, 2048));
+            }
             TestCertificate made = new TestCertificate { Key = keys.GenerateKeyPair(), Issuer = issuer };
 
             X509V3CertificateGenerator generator = new X509V3CertificateGenerator();
@@ -41,7 +52,7 @@ namespace Security.Tests
             if (crlUrl != null)
                 generator.AddExtension(X509Extensions.CrlDistributionPoints, false, new CrlDistPoint(new DistributionPoint[] {
                     new DistributionPoint(new DistributionPointName(new GeneralNames(new GeneralName(GeneralName.UniformResourceIdentifier, crlUrl))), null, null) }));
-            made.Certificate = generator.Generate(new Asn1SignatureFactory("SHA256WITHRSA", (issuer ?? made).Key.Private, Random));
+            made.Certificate = generator.Generate(new Asn1SignatureFactory(ec && issuer == null ? "SHA256WITHECDSA" : "SHA256WITHRSA", (issuer ?? made).Key.Private, Random));
             return made;
         }
 
@@ -51,13 +62,20 @@ namespace Security.Tests
             ArrayList chain = new ArrayList();
             for (TestCertificate c = this; c != null; c = c.Issuer)
                 chain.Add(new X509CertificateEntry(c.Certificate));
-            Pkcs12Store store = new Pkcs12StoreBuilder().Build();
+            Pkcs12Store store = new Pkcs12StoreBuilder().SetUseDerEncoding(true).Build();
             store.SetKeyEntry("key", new AsymmetricKeyEntry(Key.Private), (X509CertificateEntry[])chain.ToArray(typeof(X509CertificateEntry)));
             using (MemoryStream stream = new MemoryStream())
             {
                 store.Save(stream, password.ToCharArray(), Random);
                 return stream.ToArray();
             }
+        }
+
+        // The private key as PKCS#8 PEM.
+        public string KeyPem()
+        {
+            string base64 = System.Convert.ToBase64String(PrivateKeyInfoFactory.CreatePrivateKeyInfo(Key.Private).GetDerEncoded(), System.Base64FormattingOptions.InsertLineBreaks);
+            return "-----BEGIN PRIVATE KEY-----\n" + base64.Replace("\r\n", "\n") + "\n-----END PRIVATE KEY-----\n";
         }
 
         // A CRL signed by this certificate's key that lists the given serial numbers.

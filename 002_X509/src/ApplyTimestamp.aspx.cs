@@ -451,6 +451,7 @@ public class ApplyTimestamp : System.Web.UI.Page
             // empty file is sent.
             Byte[] bToS = Convert.FromBase64String(this.HiddenFieldTSA.Value);
             Response.BinaryWrite(bToS);
+            Response.Flush(); Response.SuppressContent = true; // Mono goes on rendering the page after End
             Response.End();
         }
         catch

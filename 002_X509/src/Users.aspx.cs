@@ -519,6 +519,7 @@ public class Users : System.Web.UI.Page
             Response.AppendHeader("Content-Disposition", "attachment;filename=TSAUsers.csv");
             Response.Write(sb.ToString());
             // Response.End stops page rendering, so the response body is the CSV text only.
+            Response.Flush(); Response.SuppressContent = true; // Mono goes on rendering the page after End
             Response.End();
         }
         catch (Exception ex)

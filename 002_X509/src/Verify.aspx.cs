@@ -278,6 +278,7 @@ public class Verify : System.Web.UI.Page
             // Writes the base64 text of the DER certificate stored in the hidden field, not the
             // raw binary.
             Response.Write(this.HiddenFieldTSA.Value);
+            Response.Flush(); Response.SuppressContent = true; // Mono goes on rendering the page after End
             Response.End();
         }
         catch

@@ -202,6 +202,7 @@ public class Audit : System.Web.UI.Page
             Response.AppendHeader("Content-Disposition", "attachment;filename=TSAServerLog.csv");
             // Sends the raw file with no header row, exactly as it is stored on disk.
             Response.Write(File.ReadAllText(Server.MapPath(Helper._FILE_LOG_)));
+            Response.Flush(); Response.SuppressContent = true; // Mono goes on rendering the page after End
             Response.End();
         }
         catch (Exception ex)

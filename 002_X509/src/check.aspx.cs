@@ -251,6 +251,7 @@ public partial class CreateCertificate : System.Web.UI.Page
             Response.ContentType = "Security Certificate";
             Response.AppendHeader("Content-Disposition", "attachment;filename=TSAServerCertificate.pfx");
             Response.TransmitFile(Server.MapPath(Helper._PFX_PATH_ + ButtonDownloadCertificate.CommandArgument));
+            Response.Flush(); Response.SuppressContent = true; // Mono goes on rendering the page after End
             Response.End();
         }
         catch { }

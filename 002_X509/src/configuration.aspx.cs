@@ -673,6 +673,7 @@ public class Configuration : System.Web.UI.Page
             Response.ContentType = "application/CSV";
             Response.AppendHeader("Content-Disposition", "attachment;filename=TSAResponsesLog.csv");
             Response.Write(sb.ToString());
+            Response.Flush(); Response.SuppressContent = true; // Mono goes on rendering the page after End
             Response.End();
         }
         catch { }

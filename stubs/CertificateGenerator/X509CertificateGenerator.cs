@@ -120,7 +120,7 @@ public class X509CertificateGenerator
         string hash = SignatureAlgorithm.ToString().Split('_')[1];
         X509Certificate certificate = generator.Generate(new Asn1SignatureFactory(hash + (KeyAlgorithm == KeyAlgorithm.ECC ? "WITHECDSA" : "WITHRSA"), keyPair.Private, random));
 
-        Pkcs12Store store = new Pkcs12StoreBuilder().Build();
+        Pkcs12Store store = new Pkcs12StoreBuilder().SetUseDerEncoding(true).Build();
         store.SetKeyEntry("key", new AsymmetricKeyEntry(keyPair.Private), new X509CertificateEntry[] { new X509CertificateEntry(certificate) });
         using (MemoryStream stream = new MemoryStream())
         {
