@@ -67,7 +67,7 @@ namespace Security.Tests
             Browser admin = new Browser().Get(site.Url("configuration.aspx"));
             Assert.EndsWith("/Login.aspx", admin.Post("ButtonCreateAdminAccount").Address.AbsolutePath);
 
-            foreach (string page in new[] { "Default.aspx", "configuration.aspx", "Users.aspx", "audit.aspx", "Register.aspx" })
+            foreach (string page in new[] { "Default.aspx", "configuration.aspx", "SelectTSACertificate.aspx", "check.aspx", "Users.aspx", "audit.aspx", "Register.aspx" })
                 Assert.EndsWith("/Login.aspx", new Browser().Get(site.Url(page)).Address.AbsolutePath);
 
             Assert.Equal("Password cannot be empty.", admin.Post("ButtonLogin", "TextBoxPassword", "").Text("LabelInfo"));
@@ -105,6 +105,11 @@ namespace Security.Tests
 
             Assert.Contains("value=\"1.3.6.1.4.1.13762.3\"", page.Post("ButtonRestoreDefaults").Html);
             Assert.Equal("1.2.3.4", Setting("CertificatePolicyID"));
+
+            string[] buttons = { "ButtonTSAUsers", "ButtonSelectTSACertificate", "ButtonCreateCertificate", "ButtonRegister", "ButtonBack" };
+            string[] pages = { "/Users.aspx", "/SelectTSACertificate.aspx", "/check.aspx", "/Register.aspx", "/Default.aspx" };
+            for (int i = 0; i < buttons.Length; i++)
+                Assert.EndsWith(pages[i], new Browser().Get(site.Url("configuration.aspx")).Post(buttons[i], "CheckBoxAuthentication", "on").Address.AbsolutePath);
         }
 
         [Fact]

@@ -111,6 +111,7 @@ namespace Security.Tests
             Assert.Equal("upload", Setting("PFXPassword"));
             Assert.Equal(site.Tsa.Certificate, PublicCertificateFile());
             Assert.Contains("TSA certificate changed", File.ReadAllText(site.Data("TSAServerLog.csv")));
+            Assert.EndsWith("/Default.aspx", page.Post("ButtonCancel").Address.AbsolutePath);
         }
 
         private static string Der(TestCertificate certificate, string folder, string name)
