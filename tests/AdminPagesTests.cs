@@ -35,7 +35,6 @@ namespace Security.Tests
         [Fact]
         public void MainPageShowsTheServerAndTheLicenceState()
         {
-            TimeStampServerTests.NewRequest();
             SiteFixture.Body(site.Send("get.aspx", TimeStampServerTests.NewRequest().GetEncoded()));
             Browser page = new Browser().Get(site.Url("Default.aspx"));
             Assert.Equal(File.ReadAllText(site.Data("TSACounter.txt")), page.Text("LabelNoOfIssuedTimestamps"));

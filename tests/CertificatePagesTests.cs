@@ -15,7 +15,7 @@ namespace Security.Tests
     // Certificate selection and creation, the PKCS#11 device (a SoftHSM2 token), Verify and Apply,
     // in the running site.
     [Collection("site")]
-    public class CertificatePagesTests : IDisposable
+    public class CertificatePagesTests
     {
         private const string Module = "/usr/lib/softhsm/libsofthsm2.so";
         private readonly SiteFixture site;
@@ -23,11 +23,6 @@ namespace Security.Tests
         public CertificatePagesTests(SiteFixture site)
         {
             this.site = site;
-            site.Configure();
-        }
-
-        public void Dispose()
-        {
             site.Configure();
         }
 
