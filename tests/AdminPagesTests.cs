@@ -25,13 +25,6 @@ namespace Security.Tests
                 File.Delete(site.Data(file));
         }
 
-        private string Setting(string name)
-        {
-            XMLConfig config = new XMLConfig(site.Data("TSAConfiguration.dat"), Helper._GENERAL_PASSWD_);
-            config.ReadConfiguration();
-            return config.GetConfigValue(name);
-        }
-
         [Fact]
         public void MainPageShowsTheServerAndTheLicenceState()
         {
@@ -100,10 +93,10 @@ namespace Security.Tests
             page.Post("ButtonSaveConfig", "TextBoxTSAPolicyOID", "1.2.3.4", "CheckBoxRequireNonce", "on", "TextBoxSecs", "5", "TextBoxMillis", "0");
             Assert.Equal("Configuration saved successfully.", page.Text("LabelInfo"));
             Assert.Equal(new[] { "1.2.3.4", "True", "True", "5", "True" },
-                new[] { "CertificatePolicyID", "RequireNonce", "SetAccuracy", "SetAccuracySeconds", "SetOrdering" }.Select(Setting));
+                new[] { "CertificatePolicyID", "RequireNonce", "SetAccuracy", "SetAccuracySeconds", "SetOrdering" }.Select(site.Setting));
 
             Assert.Contains("value=\"1.3.6.1.4.1.13762.3\"", page.Post("ButtonRestoreDefaults").Html);
-            Assert.Equal("1.2.3.4", Setting("CertificatePolicyID"));
+            Assert.Equal("1.2.3.4", site.Setting("CertificatePolicyID"));
 
             string[] buttons = { "ButtonTSAUsers", "ButtonSelectTSACertificate", "ButtonCreateCertificate", "ButtonRegister", "ButtonBack" };
             string[] pages = { "/Users.aspx", "/SelectTSACertificate.aspx", "/check.aspx", "/Register.aspx", "/Default.aspx" };
@@ -116,9 +109,9 @@ namespace Security.Tests
         {
             Browser page = new Browser().Get(site.Url("configuration.aspx"));
             page.Post(null, "CheckBoxAuthentication", "on");
-            Assert.Equal("True", Setting("AuthenticationIsRequired"));
+            Assert.Equal("True", site.Setting("AuthenticationIsRequired"));
             page.Post(null, "CheckBoxLogAllTSAResponses", "on");
-            Assert.Equal("True", Setting("LogAllTSAResponses"));
+            Assert.Equal("True", site.Setting("LogAllTSAResponses"));
 
             SiteFixture.Body(site.Send("get.aspx?test=test_token", TimeStampServerTests.NewRequest().GetEncoded()));
             page.Post("ButtonDownloadTSAResponseLog");

@@ -26,20 +26,9 @@ namespace Security.Tests
             site.Configure();
         }
 
-        private string Setting(string name)
+        private TimeStampToken Granted()
         {
-            XMLConfig config = new XMLConfig(site.Data("TSAConfiguration.dat"), Helper._GENERAL_PASSWD_);
-            config.ReadConfiguration();
-            return config.GetConfigValue(name);
-        }
-
-        private TimeStampToken Granted(string query = "")
-        {
-            TimeStampRequest request = TimeStampServerTests.NewRequest();
-            TimeStampResponse response = new TimeStampResponse(SiteFixture.Body(site.Send("get.aspx" + query, request.GetEncoded())));
-            Assert.True(response.Status == 0, response.GetStatusString());
-            response.Validate(request);
-            return response.TimeStampToken;
+            return site.Granted(TimeStampServerTests.NewRequest());
         }
 
         private Org.BouncyCastle.X509.X509Certificate PublicCertificateFile()
@@ -67,7 +56,7 @@ namespace Security.Tests
             Assert.True(usage.Critical);
             Assert.Equal("1.3.6.1.5.5.7.3.8", ((X509EnhancedKeyUsageExtension)usage).EnhancedKeyUsages[0].Value);
 
-            Assert.Equal("PFX File", Setting("CertificateLocation"));
+            Assert.Equal("PFX File", site.Setting("CertificateLocation"));
             Assert.Equal(made.Thumbprint, new X509Certificate2(PublicCertificateFile().GetEncoded()).Thumbprint);
             Assert.Contains("TSA certificate created", File.ReadAllText(site.Data("TSAServerLog.csv")));
             Granted().Validate(PublicCertificateFile());
@@ -102,8 +91,8 @@ namespace Security.Tests
             Assert.Equal("The selected certificate can be used for Timestamping.", page.Text("LabelInfo"));
             Assert.Contains("<b>Certificate subject: </b>CN=Test TSA", page.Html);
             Assert.Equal("Timestamping certificate was set succesfully.", page.Post("ButtonSaveConfig").Text("LabelInfo"));
-            Assert.NotEqual("tsa.pfx", Setting("PFXFileName"));
-            Assert.Equal("upload", Setting("PFXPassword"));
+            Assert.NotEqual("tsa.pfx", site.Setting("PFXFileName"));
+            Assert.Equal("upload", site.Setting("PFXPassword"));
             Assert.Equal(site.Tsa.Certificate, PublicCertificateFile());
             Assert.Contains("TSA certificate changed", File.ReadAllText(site.Data("TSAServerLog.csv")));
             Assert.EndsWith("/Default.aspx", page.Post("ButtonCancel").Address.AbsolutePath);
@@ -133,7 +122,7 @@ namespace Security.Tests
             Assert.Equal("The selected certificate can be used for Timestamping.", page.Text("LabelInfo"));
             Assert.Equal("Timestamping certificate was set succesfully.", page.Post("ButtonSaveConfig").Text("LabelInfo"));
             string thumbprint = new X509Certificate2(tsa.Certificate.GetEncoded()).Thumbprint;
-            Assert.Equal(new[] { "Microsoft Store", "0", thumbprint }, new[] { "CertificateLocation", "CertificateStore", "CertificateThumbprint" }.Select(Setting));
+            Assert.Equal(new[] { "Microsoft Store", "0", thumbprint }, new[] { "CertificateLocation", "CertificateStore", "CertificateThumbprint" }.Select(site.Setting));
             Assert.Equal(tsa.Certificate, PublicCertificateFile());
 
             TimeStampToken token = Granted();
@@ -185,7 +174,7 @@ namespace Security.Tests
             Assert.Equal("The selected certificate can be used for Timestamping.", page.Text("LabelInfo"));
             Assert.Contains("<b>Certificate location: </b>The certificate is loaded using PKCS#11", page.Html);
             Assert.Equal("Timestamping certificate was set succesfully.", page.Post("ButtonSaveConfig").Text("LabelInfo"));
-            Assert.Equal(new[] { "PKCS11", Module, "0", "1234" }, new[] { "CertificateLocation", "PKCS11DriverPath", "PKCS11SlotNumber", "PKCS11Pin" }.Select(Setting));
+            Assert.Equal(new[] { "PKCS11", Module, "0", "1234" }, new[] { "CertificateLocation", "PKCS11DriverPath", "PKCS11SlotNumber", "PKCS11Pin" }.Select(site.Setting));
 
             Granted().Validate(token.Certificate);
             byte[] signature = Encoding.ASCII.GetBytes("signature");

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using Org.BouncyCastle.Tsp;
 using X509;
 using Xunit;
 
@@ -173,6 +174,13 @@ namespace Security.Tests
             Touch(Data("TSAConfiguration.dat"));
         }
 
+        public string Setting(string name)
+        {
+            XMLConfig config = new XMLConfig(Data("TSAConfiguration.dat"), Helper._GENERAL_PASSWD_);
+            config.ReadConfiguration();
+            return config.GetConfigValue(name);
+        }
+
         public HttpWebResponse Send(string page, byte[] body, string contentType = "application/timestamp-query", string authorization = null)
         {
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Url(page));
@@ -187,6 +195,24 @@ namespace Security.Tests
                     stream.Write(body, 0, body.Length);
             }
             return (HttpWebResponse)request.GetResponse();
+        }
+
+        // get.aspx's answer to an RFC 3161 request.
+        public TimeStampResponse Ask(TimeStampRequest request, string query = "", string authorization = null)
+        {
+            using (HttpWebResponse response = Send("get.aspx" + query, request.GetEncoded(), authorization: authorization))
+            {
+                Assert.StartsWith("application/timestamp-reply", response.ContentType);
+                return new TimeStampResponse(Body(response));
+            }
+        }
+
+        public TimeStampToken Granted(TimeStampRequest request, string query = "", string authorization = null)
+        {
+            TimeStampResponse response = Ask(request, query, authorization);
+            Assert.True(response.Status == 0, response.GetStatusString());
+            response.Validate(request);
+            return response.TimeStampToken;
         }
 
         public static byte[] Body(HttpWebResponse response)

@@ -38,26 +38,9 @@ namespace Security.Tests
             return nonce ? generator.Generate(hashOid, imprint, BigInteger.ValueOf(DateTime.Now.Ticks)) : generator.Generate(hashOid, imprint);
         }
 
-        private TimeStampResponse Ask(TimeStampRequest request, string query = "", string authorization = null)
-        {
-            using (System.Net.HttpWebResponse response = site.Send("get.aspx" + query, request.GetEncoded(), authorization: authorization))
-            {
-                Assert.StartsWith("application/timestamp-reply", response.ContentType);
-                return new TimeStampResponse(SiteFixture.Body(response));
-            }
-        }
-
-        private TimeStampToken Granted(TimeStampRequest request, string query = "", string authorization = null)
-        {
-            TimeStampResponse response = Ask(request, query, authorization);
-            Assert.True(response.Status == 0, response.GetStatusString());
-            response.Validate(request);
-            return response.TimeStampToken;
-        }
-
         private void Rejected(TimeStampRequest request, string statusText, string query = "", string authorization = null)
         {
-            TimeStampResponse response = Ask(request, query, authorization);
+            TimeStampResponse response = site.Ask(request, query, authorization);
             Assert.Equal((int)PkiStatus.Rejection, response.Status);
             Assert.Equal(statusText, response.GetStatusString());
             Assert.Null(response.TimeStampToken);
@@ -74,7 +57,7 @@ namespace Security.Tests
             string counterFile = site.Data("TSACounter.txt");
             long before = File.Exists(counterFile) ? long.Parse(File.ReadAllText(counterFile)) : 0;
             TimeStampRequest request = NewRequest();
-            TimeStampResponse response = Ask(request);
+            TimeStampResponse response = site.Ask(request);
 
             Assert.Equal(0, response.Status);
             Assert.Null(response.GetStatusString());
@@ -97,24 +80,24 @@ namespace Security.Tests
             for (int setting = 0; setting < 4; setting++)
             {
                 site.Configure("TSAResponseHashAlgorithm", setting.ToString());
-                Assert.Equal(expected[setting], SignerDigest(Granted(NewRequest(setting == 0 ? Sha512 : Sha256))));
+                Assert.Equal(expected[setting], SignerDigest(site.Granted(NewRequest(setting == 0 ? Sha512 : Sha256))));
             }
             site.Configure("TSAResponseHashAlgorithm", "0");
-            Assert.Equal(Sha1, SignerDigest(Granted(NewRequest(Sha1))));
+            Assert.Equal(Sha1, SignerDigest(site.Granted(NewRequest(Sha1))));
         }
 
         [Fact]
         public void TokenCarriesPolicyOrderingAccuracyAndQcStatementsWhenSet()
         {
             DerObjectIdentifier qcStatements = new DerObjectIdentifier("1.3.6.1.5.5.7.1.3");
-            TimeStampToken plain = Granted(NewRequest());
+            TimeStampToken plain = site.Granted(NewRequest());
             Assert.False(plain.TimeStampInfo.IsOrdered);
             Assert.Null(plain.TimeStampInfo.Accuracy);
             Assert.Null(plain.TimeStampInfo.TstInfo.Extensions);
 
             site.Configure("CertificatePolicyID", "1.2.3.4", "SetOrdering", "True", "IncludeQcStatements", "True",
                 "SetAccuracy", "True", "SetAccuracySeconds", "1", "SetAccuracyMilliseconds", "2", "SetAccuracyMicroseconds", "3");
-            TstInfo info = Granted(NewRequest()).TimeStampInfo.TstInfo;
+            TstInfo info = site.Granted(NewRequest()).TimeStampInfo.TstInfo;
             Assert.Equal("1.2.3.4", info.Policy.Id);
             Assert.True(info.Ordering.IsTrue);
             Assert.Equal(new[] { 1, 2, 3 }, new[] { info.Accuracy.Seconds.Value.IntValue, info.Accuracy.Millis.Value.IntValue, info.Accuracy.Micros.Value.IntValue });
@@ -126,12 +109,12 @@ namespace Security.Tests
         public void SigningCertificateAttributeIsEssCertIdOrV2AsSet()
         {
             DerObjectIdentifier v1 = new DerObjectIdentifier("1.2.840.113549.1.9.16.2.12"), v2 = new DerObjectIdentifier("1.2.840.113549.1.9.16.2.47");
-            TimeStampToken token = Granted(NewRequest());
+            TimeStampToken token = site.Granted(NewRequest());
             Assert.NotNull(token.SignedAttributes[v1]);
             Assert.Null(token.SignedAttributes[v2]);
 
             site.Configure("IncludeEssCertId", "True");
-            token = Granted(NewRequest());
+            token = site.Granted(NewRequest());
             Assert.Null(token.SignedAttributes[v1]);
             Assert.NotNull(token.SignedAttributes[v2]);
             token.Validate(site.Tsa.Certificate);
@@ -142,13 +125,13 @@ namespace Security.Tests
         {
             site.Configure("RequireNonce", "True");
             Rejected(NewRequest(nonce: false), "Invalid TSA Request. NONCE field must be set.");
-            Granted(NewRequest());
+            site.Granted(NewRequest());
             Assert.Contains("NONCE field must be set", AuditLog());
 
             site.Configure("RejectRequestsWithDifferentPolicyID", "True", "CertificatePolicyID", "1.2.3.4");
             Rejected(NewRequest(), "Invalid TSA Request. TSA Policy ID field must be set.");
             Rejected(NewRequest(policy: "1.2.3.5"), "Invalid TSA Request. The TSA Policy ID is not accepted by the TSA Server.");
-            Granted(NewRequest(policy: "1.2.3.4"));
+            site.Granted(NewRequest(policy: "1.2.3.4"));
         }
 
         private static TSAUser User(string name, string password, bool active, int used, int maximum)
@@ -179,12 +162,12 @@ namespace Security.Tests
             Rejected(NewRequest(), "User is not active.", authorization: Basic("bob", "pw"));
             Rejected(NewRequest(), "Not enough time stamp requests.", authorization: Basic("carol", "pw"));
 
-            Granted(NewRequest(), authorization: Basic("alice", "pw"));
-            Granted(NewRequest(), "?u=alice&p=pw");
+            site.Granted(NewRequest(), authorization: Basic("alice", "pw"));
+            site.Granted(NewRequest(), "?u=alice&p=pw");
             Rejected(NewRequest(), "Not enough time stamp requests.", "?u=alice&p=pw");
 
-            Granted(NewRequest(), "?test=test_token");
-            Granted(NewRequest(), "?onlineTSARequest=internal_token");
+            site.Granted(NewRequest(), "?test=test_token");
+            site.Granted(NewRequest(), "?onlineTSARequest=internal_token");
         }
 
         [Fact]
@@ -193,7 +176,7 @@ namespace Security.Tests
             File.WriteAllText(site.Data("InvalidTSATime.txt"), "");
             try
             {
-                TimeStampResponse response = Ask(NewRequest());
+                TimeStampResponse response = site.Ask(NewRequest());
                 Assert.Equal((int)PkiStatus.Rejection, response.Status);
                 Assert.Equal(PkiFailureInfo.TimeNotAvailable, response.GetFailInfo().IntValue);
                 Assert.Equal(Log._INVALID_TSA_TIME_ERROR_STATUS, response.GetStatusString());
@@ -204,7 +187,7 @@ namespace Security.Tests
             }
 
             string trial = site.Data("Trial.dat");
-            Granted(NewRequest());
+            site.Granted(NewRequest());
             byte[] firstUse = File.ReadAllBytes(trial);
             File.WriteAllBytes(trial, Helper.Encrypt(Helper._GENERAL_PASSWD_, DateTime.UtcNow.AddDays(-31).Ticks.ToString()));
             try
@@ -215,7 +198,7 @@ namespace Security.Tests
             {
                 File.WriteAllBytes(trial, firstUse);
             }
-            Granted(NewRequest());
+            site.Granted(NewRequest());
         }
 
         internal static byte[] AuthenticodeRequest(byte[] signature)

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Web.Hosting;
 
 /// <summary>
 /// The site's audit log (Helper._FILE_LOG_): one line an event, four quoted, comma-separated fields:
@@ -31,7 +30,7 @@ public static class Log
             string line = "\"" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\",\"" + Field(ip) + "\",\"" + Field(eventName) + "\",\"" + Field(message) + "\"" + Environment.NewLine;
             lock (_sync)
             {
-                File.AppendAllText(HostingEnvironment.MapPath("~/" + Helper._FILE_LOG_), line);
+                File.AppendAllText(Helper.MapPath(Helper._FILE_LOG_), line);
             }
         }
         catch

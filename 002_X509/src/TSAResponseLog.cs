@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Web.Hosting;
 
 /// <summary>
 /// The log of every TSA response (Helper.GetTSAResponsesLogPath()), one CSV line each. Lines are
@@ -38,7 +37,7 @@ public static class TSAResponseLog
     {
         if (_pending.Count > 0)
         {
-            File.AppendAllText(HostingEnvironment.MapPath("~/" + Helper.GetTSAResponsesLogPath()), string.Join(Environment.NewLine, _pending) + Environment.NewLine);
+            File.AppendAllText(Helper.MapPath(Helper.GetTSAResponsesLogPath()), string.Join(Environment.NewLine, _pending) + Environment.NewLine);
             _pending.Clear();
         }
         _lastWriteUtc = DateTime.UtcNow;
