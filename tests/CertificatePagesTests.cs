@@ -157,8 +157,10 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void Pkcs11DeviceIsTestedSavedAndSignsTimeStampsAndAuthenticode()
+        public void Pkcs11DeviceIsTestedSavedPublishedAndSignsTimeStampsAuthenticodeAndAppliedFiles()
         {
+            // A site that never had a PFX file.
+            site.Configure("PFXFileName", "");
             TestCertificate token = Token("rsa", "1234", false);
             Browser page = new Browser().Get(site.Url("SelectTSACertificate.aspx"));
             page.Post(null, "CertificateSource", "RadioButtonPKCS11");
@@ -175,12 +177,17 @@ namespace Security.Tests
             Assert.Contains("<b>Certificate location: </b>The certificate is loaded using PKCS#11", page.Html);
             Assert.Equal("Timestamping certificate was set succesfully.", page.Post("ButtonSaveConfig").Text("LabelInfo"));
             Assert.Equal(new[] { "PKCS11", Module, "0", "1234" }, new[] { "CertificateLocation", "PKCS11DriverPath", "PKCS11SlotNumber", "PKCS11Pin" }.Select(site.Setting));
+            Assert.Equal(token.Certificate.GetEncoded(), SiteFixture.Body(site.Send("TSACertificate.cer", null)));
+            Assert.Contains("The TSA certificate was changed with: Subject: CN=Token rsa", File.ReadAllText(site.Data("TSAServerLog.csv")));
 
             Granted().Validate(token.Certificate);
             byte[] signature = Encoding.ASCII.GetBytes("signature");
             CmsSignedData authenticode = new CmsSignedData(Convert.FromBase64String(Encoding.ASCII.GetString(
                 SiteFixture.Body(site.Send("get.aspx", TimeStampServerTests.AuthenticodeRequest(signature), "application/octet-stream")))));
             Assert.True(authenticode.GetSignerInfos().GetSigners().Cast<SignerInformation>().Single().Verify(token.Certificate));
+            page.Get(site.Url("ApplyTimestamp.aspx")).Post("ButtonTimestamp", new Dictionary<string, byte[]> { { "FileUploadTSR", signature } });
+            Assert.Equal("", page.Text("LabelError"));
+            new TimeStampResponse(page.PostBack("LinkButtonTSACertificate").Bytes).TimeStampToken.Validate(token.Certificate);
             Assert.StartsWith("Time stamping response was signed correctly", new Browser().Get(site.Url("configuration.aspx")).Post("ButtonRunTest").Text("LabelInfo"));
         }
 

@@ -197,6 +197,9 @@ namespace Security.Tests
             site.Configure("PFXFileName", "crl.pfx", "PFXPassword", "crl");
             response = TimeStamp(document);
 
+            File.WriteAllBytes(Path.Combine(site.Site, "tsa.crl"), withCrl.Crl());
+            Assert.Contains("The TSA certificate is not revoked", Verify(document, response));
+
             File.WriteAllBytes(Path.Combine(site.Site, "tsa.crl"), withCrl.Crl(site.Tsa.Certificate.SerialNumber));
             result = Verify(document, response);
             Assert.Contains("The timestamp associated with the source file is valid.", result);

@@ -179,6 +179,9 @@ namespace TimeStampClient {
 
 				Org.BouncyCastle.Utilities.Collections.ISet entries = crl.GetRevokedCertificates();
 
+				if (entries == null)
+					return String.Empty;
+
 				foreach (X509CrlEntry entry in entries) {
 					if (serialNumber.Equals(entry.SerialNumber))
 						return entry.RevocationDate.ToLocalTime().ToString();

@@ -245,7 +245,7 @@ public class ApplyTimestamp : System.Web.UI.Page
                 // LocalMachine.
                 this.GetCertificates(Int32.Parse(tsaSettings.CertificateStore));
             }
-            else //PFX certificate
+            else if (tsaSettings.CertificateLocation == DigitalCertificateLocation.pfxFile) //PFX certificate
             {
                 X509Certificate2 tsaCertificate = new X509Certificate2(System.IO.File.ReadAllBytes(Server.MapPath(Helper._PFX_PATH_ + tsaSettings.PFXFileName))
                     , tsaSettings.PFXPassword, X509KeyStorageFlags.MachineKeySet);

@@ -268,6 +268,12 @@ public class SelectTSACertificate : System.Web.UI.Page
                 // CommandArgument, set only after a successful device test.
                 tsaSettings.PKCS11Pin = ButtonTestPKCS11Certificate.CommandName;
                 tsaSettings.PKCS11CertificateFile = ButtonTestPKCS11Certificate.CommandArgument;
+                try
+                {
+                    File.WriteAllBytes(Server.MapPath(Helper._TSA_CERTIFICATE_),
+                        new X509Certificate2(File.ReadAllBytes(Server.MapPath(Helper._PFX_PATH_ + tsaSettings.PKCS11CertificateFile))).RawData);
+                }
+                catch { ;}
             }
 
             tsaSettings.SaveConfiguration();
