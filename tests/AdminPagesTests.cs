@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -56,8 +57,21 @@ namespace Security.Tests
         [Fact]
         public void AdminAccountGuardsThePagesWithALoginCookie()
         {
+            Browser users = new Browser().Get(site.Url("Users.aspx")), create = new Browser().Get(site.Url("check.aspx")), select = new Browser().Get(site.Url("SelectTSACertificate.aspx"));
+            Browser configuration = new Browser().Get(site.Url("configuration.aspx")), audit = new Browser().Get(site.Url("audit.aspx"));
             Browser admin = new Browser().Get(site.Url("configuration.aspx"));
             Assert.EndsWith("/Login.aspx", admin.Post("ButtonCreateAdminAccount").Address.AbsolutePath);
+
+            // Forms opened before the admin account existed post back without its cookie: the login page, and no change.
+            string[] files = Directory.GetFiles(site.Data(""));
+            Assert.EndsWith("/Login.aspx", users.Post("ButtonAddChange", "TextBoxUsername", "late", "TextBoxPasswd1", "pw").Address.AbsolutePath);
+            Assert.EndsWith("/Login.aspx", create.Post("ButtonGenerateCertificate", "CN", "Late TSA", "Password", "late", "CheckBoxSaveAsDefaultCertificate", "on").Address.AbsolutePath);
+            Assert.EndsWith("/Login.aspx", select.Post("ButtonLoadCertificate", new Dictionary<string, byte[]> { { "FileUploadPFX", site.Tsa.Pfx("late") } }, "PFXPassword", "late").Address.AbsolutePath);
+            Assert.EndsWith("/Login.aspx", configuration.Post("ButtonSaveConfig", "TextBoxTSAPolicyOID", "1.2.3.9").Address.AbsolutePath);
+            Assert.EndsWith("/Login.aspx", audit.Post("ButtonDownloadCSV").Address.AbsolutePath);
+            Assert.Null(ReadUser("late"));
+            Assert.Equal("1.3.6.1.4.1.13762.3", site.Setting("CertificatePolicyID"));
+            Assert.Equal(files, Directory.GetFiles(site.Data("")));
 
             foreach (string page in new[] { "Default.aspx", "configuration.aspx", "SelectTSACertificate.aspx", "check.aspx", "Users.aspx", "audit.aspx", "Register.aspx" })
                 Assert.EndsWith("/Login.aspx", new Browser().Get(site.Url(page)).Address.AbsolutePath);
@@ -113,7 +127,7 @@ namespace Security.Tests
             page.Post(null, "CheckBoxLogAllTSAResponses", "on");
             Assert.Equal("True", site.Setting("LogAllTSAResponses"));
 
-            SiteFixture.Body(site.Send("get.aspx?test=test_token", TimeStampServerTests.NewRequest().GetEncoded()));
+            Assert.StartsWith("Time stamping response was signed correctly", page.Post("ButtonRunTest").Text("LabelInfo"));
             page.Post("ButtonDownloadTSAResponseLog");
             Assert.StartsWith("application/CSV", page.ContentType);
             string[] lines = page.Html.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
@@ -167,6 +181,12 @@ namespace Security.Tests
             page.Get(site.Url("Users.aspx")).PostBack(LinkTarget(page, "LinkButtonDelete"));
             Assert.Equal("The user dave was deleted successfully.", page.Post("ButtonAddChange").Text("LabelInfo"));
             Assert.Null(ReadUser("dave"));
+
+            // An unlimited user opened for a change that is cancelled: the next user added has the form's 10000.
+            page.Post("ButtonAddChange", "TextBoxUsername", "una", "TextBoxPasswd1", "pw", "CheckBoxUnlimitedReq", "on");
+            page.PostBack(LinkTarget(page, "LinkButtonChange"));
+            page.Post("ButtonCancelChange").Post("ButtonAddChange", "TextBoxUsername", "next", "TextBoxPasswd1", "pw");
+            Assert.Equal(new[] { int.MaxValue, 10000 }, new[] { ReadUser("una").MaximumNumberOfRequests, ReadUser("next").MaximumNumberOfRequests });
         }
 
         private static string LinkTarget(Browser page, string linkButton)

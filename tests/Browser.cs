@@ -44,6 +44,8 @@ namespace Security.Tests
             }
 
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Address);
+            // Set before the body is written: Mono sends the headers with it.
+            request.CookieContainer = cookies;
             request.Method = "POST";
             byte[] body;
             if (files == null)

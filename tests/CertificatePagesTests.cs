@@ -44,6 +44,13 @@ namespace Security.Tests
             Assert.Equal("Invalid numeric parameter for Validity Period.", page.Post("ButtonGenerateCertificate", "CN", "Made TSA", "TextBoxPeriod", "x", "Password", "made").Text("LabelInfo"));
             Assert.Equal("PFX password field cannot be empty.", page.Post("ButtonGenerateCertificate", "CN", "Made TSA", "TextBoxPeriod", "2", "Password", "").Text("LabelInfo"));
 
+            // A folder where the public certificate goes: its error, not the success.
+            string publicCertificate = Path.Combine(site.Site, "TSACertificate.cer");
+            File.Delete(publicCertificate);
+            Directory.CreateDirectory(publicCertificate);
+            Assert.StartsWith("The public TSA certificate cannot be written: ", page.Post("ButtonGenerateCertificate", "CN", "Made TSA", "Password", "made", "CheckBoxSaveAsDefaultCertificate", "on").Text("LabelInfo"));
+            Directory.Delete(publicCertificate);
+
             page.Post("ButtonGenerateCertificate", "CN", "Made TSA", "O", "Made Org", "C", "PT", "TextBoxPeriod", "2", "DropDownListPeriod", "Months",
                 "Password", "made", "CheckBoxSaveAsDefaultCertificate", "on");
             Assert.Equal("Time Stamping certificate was generated succesfully.", page.Text("LabelInfo"));
@@ -83,9 +90,10 @@ namespace Security.Tests
             Dictionary<string, byte[]> pfx = new Dictionary<string, byte[]> { { "FileUploadPFX", site.Tsa.Pfx("upload") } };
             Assert.StartsWith("Error on PFX file: ", page.Post("ButtonLoadCertificate", pfx, "PFXPassword", "wrong").Text("LabelInfo"));
 
-            TestCertificate plain = TestCertificate.Make("CN=Not a TSA", null, null, false);
+            TestCertificate plain = TestCertificate.Make("CN=Smith & <Sons>", null, null, false);
             page.Post("ButtonLoadCertificate", new Dictionary<string, byte[]> { { "FileUploadPFX", plain.Pfx("plain") } }, "PFXPassword", "plain");
             Assert.StartsWith("The selected certificate cannot be used for Timestamping: ", page.Text("LabelInfo"));
+            Assert.Contains("<b>Certificate subject: </b>CN=&quot;Smith &amp; &lt;Sons&gt;&quot;<br>", page.Html);
 
             page.Post("ButtonLoadCertificate", pfx, "PFXPassword", "upload");
             Assert.Equal("The selected certificate can be used for Timestamping.", page.Text("LabelInfo"));
@@ -124,6 +132,8 @@ namespace Security.Tests
             string thumbprint = new X509Certificate2(tsa.Certificate.GetEncoded()).Thumbprint;
             Assert.Equal(new[] { "Microsoft Store", "0", thumbprint }, new[] { "CertificateLocation", "CertificateStore", "CertificateThumbprint" }.Select(site.Setting));
             Assert.Equal(tsa.Certificate, PublicCertificateFile());
+            // PKCS#11 is saved only once its device is tested.
+            Assert.Matches("name=\"ButtonSaveConfig\"[^>]*disabled", page.Post(null, "CertificateSource", "RadioButtonPKCS11").Html);
 
             TimeStampToken token = Granted();
             token.Validate(tsa.Certificate);
@@ -151,9 +161,9 @@ namespace Security.Tests
             return certificate;
         }
 
-        private void ConfigurePkcs11(string label, string pin)
+        private void ConfigurePkcs11(string label, string pin, string driver = Module)
         {
-            site.Configure("CertificateLocation", "PKCS11", "PKCS11DriverPath", Module, "PKCS11SlotNumber", "0", "PKCS11Pin", pin, "PKCS11CertificateFile", label + ".cer");
+            site.Configure("CertificateLocation", "PKCS11", "PKCS11DriverPath", driver, "PKCS11SlotNumber", "0", "PKCS11Pin", pin, "PKCS11CertificateFile", label + ".cer");
         }
 
         [Fact]
@@ -199,8 +209,10 @@ namespace Security.Tests
             ConfigurePkcs11("cache", "1111");
             Granted().Validate(token.Certificate);
 
-            ConfigurePkcs11("cache", "2222");
+            // Through OpenSC's pkcs11-spy, which logs the calls: a wrong PIN is tried once.
+            ConfigurePkcs11("cache", "2222", Directory.GetDirectories("/usr/lib", "*-linux-gnu").Select(folder => Path.Combine(folder, "pkcs11-spy.so")).First(File.Exists));
             Assert.Equal("TSA Response error.", Encoding.ASCII.GetString(SiteFixture.Body(site.Send("get.aspx", TimeStampServerTests.NewRequest().GetEncoded()))));
+            Assert.Single(File.ReadAllLines(Path.Combine(site.Root, "pkcs11-spy.log")).Where(line => line.EndsWith(": C_Login")));
             ConfigurePkcs11("cache", "1111");
             Granted().Validate(token.Certificate);
 
@@ -236,6 +248,13 @@ namespace Security.Tests
             Assert.DoesNotContain("Response status", page.Html);
             Assert.Contains("<b>Is TSA Response valid:</b> True", page.Html);
 
+            // A response of a TSA that this machine does not trust.
+            TestCertificate untrusted = TestCertificate.Make("CN=Untrusted TSA", null, null);
+            File.WriteAllBytes(site.Data("untrusted.pfx"), untrusted.Pfx("untrusted"));
+            site.Configure("PFXFileName", "untrusted.pfx", "PFXPassword", "untrusted");
+            page.Post("ButtonVerify", new Dictionary<string, byte[]> { { "FileUploadTSR", SiteFixture.Body(site.Send("get.aspx", request.GetEncoded())) } });
+            Assert.Contains("<b>TSA Response might not be valid:</b> Certificate trust could not be established", page.Html);
+
             page.Post("ButtonVerify", new Dictionary<string, byte[]> { { "FileUploadTSR", Encoding.ASCII.GetBytes("not a time stamp") } });
             Assert.Equal("Invalid time stamping response file.", page.Text("LabelInfo"));
             Assert.Contains("Verification error", File.ReadAllText(site.Data("TSAServerLog.csv")));
@@ -244,6 +263,7 @@ namespace Security.Tests
         [Fact]
         public void ApplyTimestampStampsAFileAndSendsTheResponse()
         {
+            site.Configure("AuthenticationIsRequired", "True");
             byte[] file = Encoding.UTF8.GetBytes("a document to time-stamp");
             Browser page = new Browser().Get(site.Url("ApplyTimestamp.aspx"));
             page.Post("ButtonTimestamp", new Dictionary<string, byte[]> { { "FileUploadTSR", file } });

@@ -52,6 +52,9 @@ namespace Security.Tests
 
             Tsa = TestCertificate.Make("CN=Test TSA", null, null);
             File.WriteAllBytes(Data("tsa.pfx"), Tsa.Pfx(PfxPassword));
+            // This machine trusts the test TSA, so that its time-stamps verify with their chain.
+            File.WriteAllBytes(Path.Combine(Root, "tsa.cer"), Tsa.Certificate.GetEncoded());
+            Run("certmgr", "-add -c Trust " + Path.Combine(Root, "tsa.cer"));
             Configure();
 
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
@@ -63,6 +66,9 @@ namespace Security.Tests
             start.UseShellExecute = false;
             start.EnvironmentVariables["RUN_DIR"] = run;
             start.EnvironmentVariables["SOFTHSM2_CONF"] = SoftHsmConfig;
+            // OpenSC's pkcs11-spy, when it is the driver, logs SoftHSM2's calls.
+            start.EnvironmentVariables["PKCS11SPY"] = "/usr/lib/softhsm/libsofthsm2.so";
+            start.EnvironmentVariables["PKCS11SPY_OUTPUT"] = Path.Combine(Root, "pkcs11-spy.log");
             using (Process script = Process.Start(start))
             {
                 script.WaitForExit();

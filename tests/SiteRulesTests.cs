@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
 using X509;
 using Xunit;
@@ -46,11 +47,11 @@ namespace Security.Tests
             Assert.Null(read.GetConfigValue("RequireNonce"));
         }
 
-        private string WriteUser(string file, string password, int used, int maximum)
+        private string WriteUser(string file, string password, int used, int maximum, string name = "bob")
         {
             TSAUsers users = new TSAUsers(file);
             TSAUser user = new TSAUser();
-            user.UserName = "bob";
+            user.UserName = name;
             user.Password = Helper.PasswordHash(password);
             user.NumberOfRequests = used;
             user.MaximumNumberOfRequests = maximum;
@@ -72,6 +73,30 @@ namespace Security.Tests
             Assert.True(TSAUserCounters.TryConsumeRequest(file, "bob"));
             Assert.False(TSAUserCounters.TryConsumeRequest(file, "bob"));
             Assert.False(TSAUserCounters.TryConsumeRequest(file, "nobody"));
+        }
+
+        [Fact]
+        public void BufferedRequestsWaitWhileTheUsersFileCannotBeRead()
+        {
+            string file = Path.Combine(folder, "users.dat");
+            WriteUser(file, "pw", 0, 1000, "dan");
+            Assert.NotNull(TSAUserCounters.GetUser(file, "dan"));
+            byte[] written = File.ReadAllBytes(file);
+            DateTime writeTime = File.GetLastWriteTimeUtc(file);
+
+            // Half written (as while another write is under way): the 100 requests that make a flush
+            // are buffered, and the accounts are kept.
+            File.WriteAllBytes(file, written.Take(written.Length / 2).ToArray());
+            File.SetLastWriteTimeUtc(file, writeTime);
+            for (int i = 0; i < 100; i++)
+                Assert.True(TSAUserCounters.TryConsumeRequest(file, "dan"));
+
+            File.WriteAllBytes(file, written);
+            File.SetLastWriteTimeUtc(file, writeTime);
+            Assert.True(TSAUserCounters.TryConsumeRequest(file, "dan"));
+            TSAUsers users = new TSAUsers(file);
+            users.ReadUsers();
+            Assert.Equal(101, users.GetUser("dan").NumberOfRequests);
         }
 
         [Fact]

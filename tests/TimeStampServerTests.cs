@@ -166,8 +166,9 @@ namespace Security.Tests
             site.Granted(NewRequest(), "?u=alice&p=pw");
             Rejected(NewRequest(), "Not enough time stamp requests.", "?u=alice&p=pw");
 
-            site.Granted(NewRequest(), "?test=test_token");
-            site.Granted(NewRequest(), "?onlineTSARequest=internal_token");
+            // The site's own pages are let in by a value new at each start, not by a fixed one.
+            Rejected(NewRequest(), invalid, "?test=test_token");
+            Rejected(NewRequest(), invalid, "?onlineTSARequest=internal_token");
         }
 
         [Fact]

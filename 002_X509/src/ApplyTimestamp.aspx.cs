@@ -214,7 +214,7 @@ public class ApplyTimestamp : System.Web.UI.Page
     /// </summary>
     private String GetSiteRoot()
     {
-        return Request.Url.ToString().Replace(Request.AppRelativeCurrentExecutionFilePath.Replace("~/", ""), "");
+        return Request.Url.GetLeftPart(UriPartial.Path).Replace(Request.AppRelativeCurrentExecutionFilePath.Replace("~/", ""), "");
     }
 
     /// <summary>
@@ -253,7 +253,7 @@ public class ApplyTimestamp : System.Web.UI.Page
 
 
             //Process timestamp and send result to UI
-            byte[] tspResponse = this.GetTimestampToken(this.GetSiteRoot() + Helper._PAGE_SERVER_ADDRESS_ + "?onlineTSARequest=internal_token", null, null, this.ComputeHash(this.FileUploadTSR.FileBytes), tsaSettings.CertificatePolicyID);
+            byte[] tspResponse = this.GetTimestampToken(this.GetSiteRoot() + Helper._PAGE_SERVER_ADDRESS_ + "?onlineTSARequest=" + Helper._INTERNAL_REQUEST_TOKEN_, null, null, this.ComputeHash(this.FileUploadTSR.FileBytes), tsaSettings.CertificatePolicyID);
 
             try
             {

@@ -12,7 +12,7 @@ public partial class Default : System.Web.UI.Page
 
     private String GetSiteRoot()
     {
-        return Request.Url.ToString().Replace(Request.AppRelativeCurrentExecutionFilePath.Replace("~/", ""), "");
+        return Request.Url.GetLeftPart(UriPartial.Path).Replace(Request.AppRelativeCurrentExecutionFilePath.Replace("~/", ""), "");
     }
 
     #endregion
@@ -39,7 +39,8 @@ public partial class Default : System.Web.UI.Page
             {
                 if (!Helper.ReadLoginCookie(Request))
                 {
-                    Response.Redirect(Helper._PAGE_LOGIN_, false); // do not end with 302 response
+                    // Ending the response keeps the postback's button events from running.
+                    Response.Redirect(Helper._PAGE_LOGIN_, true);
                     return;
                 }
 
@@ -72,6 +73,12 @@ public partial class Default : System.Web.UI.Page
                     this.ButtonLogout.Visible = true;
                 }
             }
+        }
+        catch (System.Threading.ThreadAbortException)
+        {
+            // The login redirect's end of the response: Mono does not always raise it again after a
+            // catch, and the postback's button events would then run.
+            throw;
         }
         catch (Exception ex)
         {

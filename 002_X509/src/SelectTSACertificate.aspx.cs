@@ -147,7 +147,7 @@ public class SelectTSACertificate : System.Web.UI.Page
     {
         string tooltip = "<font color='darkgrey'><b>Certificate location: </b>" + location;
 
-        tooltip = tooltip + "<br><b>Certificate subject: </b>" + certificate.Subject;
+        tooltip = tooltip + "<br><b>Certificate subject: </b>" + HttpUtility.HtmlEncode(certificate.Subject);
 
         tooltip = tooltip + "<br><b>Serial number: </b>" + certificate.SerialNumber;
 
@@ -165,7 +165,7 @@ public class SelectTSACertificate : System.Web.UI.Page
 
         try
         {
-            // Subject and other fields are inserted into the HTML unencoded.
+            // The subject is HTML-encoded above; the other fields are hex, dates or fixed text.
             TspUtil.ValidateCertificate(new X509CertificateParser().ReadCertificate(certificate.RawData));
             Helper.ShowMessage(LabelInfo, false, "The selected certificate can be used for Timestamping.");
             // Saving is enabled only after validation passes, so every certificate display path
@@ -233,12 +233,14 @@ public class SelectTSACertificate : System.Web.UI.Page
 
                 try
                 {
-                    // A copy of the public certificate is written for other code; failure here is
-                    // ignored and does not stop the settings from being saved.
+                    // A copy of the public certificate is written for other code; a failure here
+                    // stops the settings from being saved.
                     File.WriteAllBytes(Server.MapPath(Helper._TSA_CERTIFICATE_), certificates[DropDownListCertificate.SelectedIndex].RawData);
                 }
-                catch
-                {;}
+                catch (Exception ex)
+                {
+                    throw new Exception("The public TSA certificate cannot be written: " + ex.Message);
+                }
             }
 
             if (RadioButtonPFX.Checked)
@@ -254,7 +256,10 @@ public class SelectTSACertificate : System.Web.UI.Page
                     File.WriteAllBytes(Server.MapPath(Helper._TSA_CERTIFICATE_), 
                         new X509Certificate2(File.ReadAllBytes(Server.MapPath(Helper._PFX_PATH_ + tsaSettings.PFXFileName)), tsaSettings.PFXPassword, X509KeyStorageFlags.MachineKeySet ).RawData);
                 }
-                catch { ;}
+                catch (Exception ex)
+                {
+                    throw new Exception("The public TSA certificate cannot be written: " + ex.Message);
+                }
             }
 
             if (RadioButtonPKCS11.Checked)
@@ -273,7 +278,10 @@ public class SelectTSACertificate : System.Web.UI.Page
                     File.WriteAllBytes(Server.MapPath(Helper._TSA_CERTIFICATE_),
                         new X509Certificate2(File.ReadAllBytes(Server.MapPath(Helper._PFX_PATH_ + tsaSettings.PKCS11CertificateFile))).RawData);
                 }
-                catch { ;}
+                catch (Exception ex)
+                {
+                    throw new Exception("The public TSA certificate cannot be written: " + ex.Message);
+                }
             }
 
             tsaSettings.SaveConfiguration();
@@ -368,6 +376,11 @@ public class SelectTSACertificate : System.Web.UI.Page
                 TextBoxDriverPath.Text = tsaSettings.PKCS11DriverPath;
                 TextBoxPin.Text = tsaSettings.PKCS11Pin;
                 TextBoxSlotNumber.Text = tsaSettings.PKCS11SlotNumber.ToString();
+                // As for a PFX file, saving stays disabled until the device is tested in this session.
+                if (String.IsNullOrEmpty(ButtonTestPKCS11Certificate.CommandArgument))
+                {
+                    ButtonSaveConfig.Enabled = false;
+                }
             }
         }
         catch
@@ -382,7 +395,7 @@ public class SelectTSACertificate : System.Web.UI.Page
         {
             if (!Helper.ReadLoginCookie(Request))
             {
-                Response.Redirect(Helper._PAGE_LOGIN_, false);
+                Response.Redirect(Helper._PAGE_LOGIN_, true);
                 return;
             }
 
@@ -395,13 +408,18 @@ public class SelectTSACertificate : System.Web.UI.Page
                 LabelProcessType.Text = "(x86) 32 bit process type";
             }
 
-            // Checked on every request so a PFX choice without a loaded file can never be saved.
+            // Checked on every request so a PFX choice without a loaded file, or a PKCS#11 choice
+            // without a device test, can never be saved.
             if (RadioButtonPFX.Checked)
             {
                 if (String.IsNullOrEmpty(ButtonSaveConfig.CommandArgument))
                 {
                     ButtonSaveConfig.Enabled = false;
                 }
+            }
+            if (RadioButtonPKCS11.Checked && String.IsNullOrEmpty(ButtonTestPKCS11Certificate.CommandArgument))
+            {
+                ButtonSaveConfig.Enabled = false;
             }
 
             if (!this.IsPostBack)
@@ -416,6 +434,12 @@ public class SelectTSACertificate : System.Web.UI.Page
                 }
                 catch { ;}
             }
+        }
+        catch (System.Threading.ThreadAbortException)
+        {
+            // The login redirect's end of the response: Mono does not always raise it again after a
+            // catch, and the postback's button events would then run.
+            throw;
         }
         catch (Exception ex)
         {
@@ -619,7 +643,10 @@ public class SelectTSACertificate : System.Web.UI.Page
             {
                 File.WriteAllBytes(Server.MapPath(Helper._PFX_PATH_ + cerFileName), FileUploadCER.FileBytes);
             }
-            catch { ;}
+            catch (Exception ex)
+            {
+                throw new Exception("The certificate file cannot be written: " + ex.Message);
+            }
 
             // Throws if the device, slot or PIN fails or the private key for this certificate is
             // missing; the file name and PIN below are then not recorded.

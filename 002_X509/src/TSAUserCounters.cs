@@ -285,8 +285,8 @@ public static class TSAUserCounters
                 }
             }
 
-            // WriteUsers logs and swallows its own errors, so the buffer is cleared even when the
-            // write did not reach disk.
+            // ReadUsers and WriteUsers pass their errors on, so the buffer is cleared only once the
+            // write reached disk.
             users.WriteUsers();
 
             Dictionary<string, TSAUser> snapshot = new Dictionary<string, TSAUser>();

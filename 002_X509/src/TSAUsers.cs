@@ -101,9 +101,9 @@ public class TSAUsers
             }
         } catch (Exception ex)
         {
-            // Errors are logged and swallowed, so callers see an empty or partial list instead of
-            // an exception.
+            // Errors are logged and passed on, so no caller writes back an empty or partial list.
             Log.WriteLog(Log._IO_OPERATION, "Error on reading users database:" + ex.Message, "localhost");
+            throw;
         }
     }
 
@@ -161,6 +161,7 @@ public class TSAUsers
         } catch (Exception ex)
         {
             Log.WriteLog(Log._IO_OPERATION, "Error on writing users database:" + ex.Message, "localhost");
+            throw;
         }
     }
 

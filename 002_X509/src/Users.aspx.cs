@@ -185,7 +185,7 @@ public class Users : System.Web.UI.Page
             //Verify authentication cookie
             if (!Helper.ReadLoginCookie(Request))
             {
-                Response.Redirect(Helper._PAGE_LOGIN_, false);
+                Response.Redirect(Helper._PAGE_LOGIN_, true);
                 return;
             }
 
@@ -194,6 +194,12 @@ public class Users : System.Web.UI.Page
 
             //Show flash messages
             Helper.ShowFlashMessage(this.Context, this.LabelInfo);
+        }
+        catch (System.Threading.ThreadAbortException)
+        {
+            // The login redirect's end of the response: Mono does not always raise it again after a
+            // catch, and the postback's button events would then run.
+            throw;
         }
         catch (Exception ex)
         {
@@ -258,8 +264,9 @@ public class Users : System.Web.UI.Page
         }
         catch (Exception ex)
         {
+            this.ClearFileds();
             Helper.ShowMessage(this.LabelInfo, true, ex.Message);
-            // On failure the form goes back to allowing a username to be typed.
+            // On failure the form goes back to adding a user whose name is typed.
             this.ButtonCancelChange.Enabled = false;
             this.TextBoxUsername.Enabled = true;
         }
@@ -280,6 +287,7 @@ public class Users : System.Web.UI.Page
         this.TextBoxPasswd1.Text = String.Empty;
         this.TextBoxMaximumReq.Text = "10000";
         this.TextBoxMaximumReq.Enabled = true;
+        this.CheckBoxUnlimitedReq.Checked = false;
         this.CheckBoxIsActive.Checked = true;
         this.ButtonCancelChange.Visible = false;
     }

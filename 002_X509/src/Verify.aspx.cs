@@ -93,9 +93,9 @@ public class Verify : System.Web.UI.Page
                 hashFromResponse = signedCms.SignerInfos[0].DigestAlgorithm.FriendlyName;
                 try
                 {
-                    // The true argument verifies the signature only, without building the
-                    // certificate chain.
-                    signedCms.CheckSignature(true);
+                    // The false argument verifies the signature and the signing certificate's chain
+                    // up to a trusted root.
+                    signedCms.CheckSignature(false);
                     this.LabelFileTsrData.Text += "<b>Is TSA Response valid:</b> True<br>";
                 }
                 catch (Exception ex)

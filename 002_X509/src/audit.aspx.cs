@@ -160,6 +160,12 @@ public class Audit : System.Web.UI.Page
 
             LoadLogList();
         }
+        catch (System.Threading.ThreadAbortException)
+        {
+            // The login redirect's end of the response: Mono does not always raise it again after a
+            // catch, and the postback's button events would then run.
+            throw;
+        }
         catch (Exception ex)
         {
             Helper.ShowMessage(LabelInfo, true, ex.Message);

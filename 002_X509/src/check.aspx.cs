@@ -55,7 +55,8 @@ public partial class CreateCertificate : System.Web.UI.Page
         {
             if (!Helper.ReadLoginCookie(Request))
             {
-                Response.Redirect(Helper._PAGE_LOGIN_, false); // do not end with 302 response
+                // Ending the response keeps the postback's button events from running.
+                Response.Redirect(Helper._PAGE_LOGIN_, true);
                 return;
             }
 
@@ -64,6 +65,12 @@ public partial class CreateCertificate : System.Web.UI.Page
                 try { this.prevPage = Request.UrlReferrer.ToString(); }
                 catch { }
             }
+        }
+        catch (System.Threading.ThreadAbortException)
+        {
+            // The login redirect's end of the response: Mono does not always raise it again after a
+            // catch, and the postback's button events would then run.
+            throw;
         }
         catch
         {
@@ -157,19 +164,21 @@ public partial class CreateCertificate : System.Web.UI.Page
                 {
                     certificateGenerator.KeySize = KeySize.ECNistP256;
                 }
-                if (DropDownListSHAAlgorithm.SelectedIndex == 0)
+                // The signature algorithm names the key's curve: SHA1 is offered on P-192 only, every
+                // other choice signs with SHA256.
+                if (DropDownListKeySize.SelectedIndex == 0 && DropDownListSHAAlgorithm.SelectedIndex == 0)
                 {
                     certificateGenerator.SignatureAlgorithm = SignatureAlgorithm.ECDSA_SHA1_P192;
                 }
-                if (DropDownListSHAAlgorithm.SelectedIndex == 1)
+                if (DropDownListKeySize.SelectedIndex == 0 && DropDownListSHAAlgorithm.SelectedIndex != 0)
                 {
                     certificateGenerator.SignatureAlgorithm = SignatureAlgorithm.ECDSA_SHA256_P192;
                 }
-                if (DropDownListSHAAlgorithm.SelectedIndex == 2)
+                if (DropDownListKeySize.SelectedIndex == 1)
                 {
                     certificateGenerator.SignatureAlgorithm = SignatureAlgorithm.ECDSA_SHA256_P239;
                 }
-                if (DropDownListSHAAlgorithm.SelectedIndex == 3)
+                if (DropDownListKeySize.SelectedIndex == 2)
                 {
                     certificateGenerator.SignatureAlgorithm = SignatureAlgorithm.ECDSA_SHA256_P256;
                 }
@@ -212,12 +221,15 @@ public partial class CreateCertificate : System.Web.UI.Page
                 tsaSettings.PFXPassword = Password.Text;
                 tsaSettings.SaveConfiguration();
 
-                // rewrite TSA public key
+                // rewrite TSA public key; a failure is shown instead of the success
                 try
                 {
                     System.IO.File.WriteAllBytes(Server.MapPath(Helper._TSA_CERTIFICATE_), new X509Certificate2(System.IO.File.ReadAllBytes(Server.MapPath(Helper._PFX_PATH_ + tsaSettings.PFXFileName)), tsaSettings.PFXPassword, X509KeyStorageFlags.MachineKeySet).RawData);
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    throw new Exception("The public TSA certificate cannot be written: " + ex.Message);
+                }
 
                 // add log entry
                 Log.WriteLog(Log._TSA_CERTIFICATE_CREATED, "The TSA certificate was changed with: " + Helper.GetTSACertificateDetails(), GetIP());

@@ -83,13 +83,13 @@ public class Configuration : System.Web.UI.Page
     }
 
     /// <summary>
-    /// Builds an HTML fragment for a label. Subject and other certificate fields are concatenated
-    /// without encoding. The provider line is added only when a CSP name is returned.
+    /// Builds an HTML fragment for a label. The subject is HTML-encoded; the other certificate fields
+    /// are hex or dates. The provider line is added only when a CSP name is returned.
     /// </summary>
     private string GetCertInfo(X509Certificate2 certificate, string location)
     {
         string certInfo = "<font color='darkgrey'>";
-        certInfo += "<b>Certificate Subject: </b>" + certificate.Subject;
+        certInfo += "<b>Certificate Subject: </b>" + HttpUtility.HtmlEncode(certificate.Subject);
         certInfo += "; <b>Valid From </b>" + certificate.NotBefore.ToShortDateString() + "<b> to </b>" + certificate.NotAfter.ToShortDateString();
         certInfo += "<br><b>Serial Number: </b>" + certificate.SerialNumber;
         certInfo += "; <b>Thumbprint: </b>" + certificate.Thumbprint;
@@ -250,7 +250,7 @@ public class Configuration : System.Web.UI.Page
 
     private string GetSiteRoot()
     {
-        return Request.Url.ToString().Replace(Request.AppRelativeCurrentExecutionFilePath.Replace("~/", ""), "");
+        return Request.Url.GetLeftPart(UriPartial.Path).Replace(Request.AppRelativeCurrentExecutionFilePath.Replace("~/", ""), "");
     }
 
 
@@ -484,8 +484,9 @@ public class Configuration : System.Web.UI.Page
     {
         try
         {
-            // UInt32 parsing rejects negative numbers, empty text and values above 4294967295.
-            UInt32.Parse(accuracy);
+            // UInt32 parsing rejects negative numbers and empty text; the checked conversion rejects
+            // values above 2147483647, which the int settings cannot hold.
+            int value = checked((int)UInt32.Parse(accuracy));
         }
         catch (Exception ex)
         {
@@ -546,6 +547,12 @@ public class Configuration : System.Web.UI.Page
             // survives the round trip.
             Helper.ShowFlashMessage(this.Context, LabelInfo);
         }
+        catch (System.Threading.ThreadAbortException)
+        {
+            // The login redirect's end of the response: Mono does not always raise it again after a
+            // catch, and the postback's button events would then run.
+            throw;
+        }
         catch (Exception ex)
         {
             Helper.ShowMessage(LabelInfo, true, ex.Message);
@@ -597,7 +604,10 @@ public class Configuration : System.Web.UI.Page
         {
             LoadConfiguration(true);
         }
-        catch { }
+        catch (Exception ex)
+        {
+            Helper.ShowMessage(LabelInfo, true, ex.Message);
+        }
     }
 
 
@@ -676,7 +686,10 @@ public class Configuration : System.Web.UI.Page
             Response.Flush(); Response.SuppressContent = true; // Mono goes on rendering the page after End
             Response.End();
         }
-        catch { }
+        catch (Exception ex)
+        {
+            Helper.ShowMessage(LabelInfo, true, "The TSA responses server file log cannot be sent: " + ex.Message);
+        }
     }
 
     protected void ButtonLogout_Click(object sender, EventArgs e)
@@ -738,7 +751,7 @@ public class Configuration : System.Web.UI.Page
                 Helper.ShowMessage(LabelInfo, false, "Digital signature was performed correctly with the current Timestamping certificate.");
 
                 // Test Timestamping
-                String stamptime = GetTimeStampDate(GetTimestampToken(GetSiteRoot() + Helper._PAGE_SERVER_ADDRESS_ + "?test=test_token", null, null, ComputeHash(dataToBeSign), _settings.CertificatePolicyID));
+                String stamptime = GetTimeStampDate(GetTimestampToken(GetSiteRoot() + Helper._PAGE_SERVER_ADDRESS_ + "?test=" + Helper._INTERNAL_REQUEST_TOKEN_, null, null, ComputeHash(dataToBeSign), _settings.CertificatePolicyID));
                 Helper.ShowMessage(LabelInfo, false, "Time stamping response was signed correctly with the current Timestamping certificate. Time Stamp Generalized Time (UTC): " + stamptime);
             }
 
@@ -756,7 +769,7 @@ public class Configuration : System.Web.UI.Page
                 Helper.ShowMessage(LabelInfo, false, "Digital signature was performed correctly with the current Timestamping certificate loaded usign PKCS#11.");
 
                 // Test Timestamping
-                String stamptime = GetTimeStampDate(GetTimestampToken(GetSiteRoot() + Helper._PAGE_SERVER_ADDRESS_ + "?test=test_token", null, null, ComputeHash(dataToBeSign), _settings.CertificatePolicyID));
+                String stamptime = GetTimeStampDate(GetTimestampToken(GetSiteRoot() + Helper._PAGE_SERVER_ADDRESS_ + "?test=" + Helper._INTERNAL_REQUEST_TOKEN_, null, null, ComputeHash(dataToBeSign), _settings.CertificatePolicyID));
                 Helper.ShowMessage(LabelInfo, false, "Time stamping response was signed correctly with the current Timestamping certificate. Time Stamp Generalized Time (UTC): " + stamptime);
             }
         }

@@ -329,7 +329,7 @@ public partial class Get : System.Web.UI.Page
             {
                 if (!String.IsNullOrEmpty(Request.QueryString["test"]))
                 {
-                    if (Request.QueryString["test"] == "test_token")
+                    if (Request.QueryString["test"] == Helper._INTERNAL_REQUEST_TOKEN_)
                     {
                         skipUserAuthentication = true;
                         currentUserForLog = "internalTestOperation";
@@ -342,7 +342,7 @@ public partial class Get : System.Web.UI.Page
             {
                 if (!String.IsNullOrEmpty(Request.QueryString["onlineTSARequest"]))
                 {
-                    if (Request.QueryString["onlineTSARequest"] == "internal_token")
+                    if (Request.QueryString["onlineTSARequest"] == Helper._INTERNAL_REQUEST_TOKEN_)
                     {
                         skipUserAuthentication = true;
                         currentUserForLog = "internalTsaRequest";

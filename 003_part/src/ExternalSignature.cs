@@ -230,12 +230,19 @@ internal sealed class Pkcs11SignerSession : IDisposable
                 // never interleave between threads.
                 signature = _session.Sign(_mechanism, _privateKey, toSign);
             }
-            catch (Pkcs11Exception)
+            catch (Pkcs11Exception) when (_ready)
             {
                 // The device was pulled out or the session died; rebuild once and retry.
                 Teardown();
-                EnsureReady();
+                try { EnsureReady(); } catch { Teardown(); throw; }
                 signature = _session.Sign(_mechanism, _privateKey, toSign);
+            }
+            catch
+            {
+                // A failed setup (a wrong PIN, no token, no key) is not retried, so a wrong PIN is
+                // tried once; what the setup opened is released.
+                Teardown();
+                throw;
             }
         }
 
@@ -286,8 +293,8 @@ internal sealed class Pkcs11SignerSession : IDisposable
             _privateKey = FindRsaPrivateKey();
             _mechanism = _factories.MechanismFactory.Create(CKM.CKM_RSA_PKCS);
         }
-        // Set last, so a failure anywhere above leaves the session not ready and the next call
-        // retries the whole setup.
+        // Set last, so a failure anywhere above leaves the session not ready; Sign releases what
+        // was opened, and the next call retries the whole setup.
         _ready = true;
     }
 

@@ -32,7 +32,7 @@ public class SignatureHelper
         }
         else
         {
-            RSACryptoServiceProvider prov = new RSACryptoServiceProvider();
+            RSACryptoServiceProvider prov = null;
             try
             {
                 if (cert.HasPrivateKey)
@@ -71,6 +71,7 @@ public class SignatureHelper
                     if (algorithmOID == "2.16.840.1.101.3.4.2.1") rsacng.SignatureHashAlgorithm = CngAlgorithm.Sha256;
                     if (algorithmOID == "2.16.840.1.101.3.4.2.2") rsacng.SignatureHashAlgorithm = CngAlgorithm.Sha384;
                     if (algorithmOID == "2.16.840.1.101.3.4.2.3") rsacng.SignatureHashAlgorithm = CngAlgorithm.Sha512;
+                    if (algorithmOID != "1.3.14.3.2.26" && rsacng.SignatureHashAlgorithm == CngAlgorithm.Sha1) throw new NotSupportedException("Unsupported digest algorithm OID: " + algorithmOID);
                    
                     return rsacng.SignData(message);
                 }
@@ -82,7 +83,7 @@ public class SignatureHelper
         }
         else
         {
-            RSACryptoServiceProvider rsaCrypto = new RSACryptoServiceProvider();
+            RSACryptoServiceProvider rsaCrypto = null;
             try
             {          
                 rsaCrypto = certificate.PrivateKey as RSACryptoServiceProvider;
