@@ -38,7 +38,8 @@ namespace Security.Tests
                 // Exit asks the message loop to end; let that request go so later dialogs run.
                 Application.DoEvents();
             }
-            Assert.NotNull(Registry.CurrentUser.OpenSubKey("Software\\Secure Soft\\RalraLin"));
+            // The password is not kept as plain text.
+            Assert.NotEqual("secret", Registry.CurrentUser.OpenSubKey("Software\\Secure Soft\\RalraLin").GetValue("Password"));
 
             using (Form second = new global::TimeStampClient.TimeStampClient())
             {

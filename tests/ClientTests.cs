@@ -196,9 +196,15 @@ namespace Security.Tests
             File.WriteAllBytes(site.Data("crl.pfx"), withCrl.Pfx("crl"));
             site.Configure("PFXFileName", "crl.pfx", "PFXPassword", "crl");
             response = TimeStamp(document);
+            Assert.Contains("The timestamp is altered and it is not valid. The error message returned is: Certificate trust could not be established", Verify(document, response));
+            File.WriteAllBytes(Path.Combine(folder, "crl.cer"), withCrl.Certificate.GetEncoded());
+            site.Run("certmgr", "-add -c Trust " + Path.Combine(folder, "crl.cer"));
 
             File.WriteAllBytes(Path.Combine(site.Site, "tsa.crl"), withCrl.Crl());
             Assert.Contains("The TSA certificate is not revoked", Verify(document, response));
+            // The list of another issuer.
+            File.WriteAllBytes(Path.Combine(site.Site, "tsa.crl"), site.Tsa.Crl());
+            Assert.Contains("The revocation status of the TSA certificate could not be checked", Verify(document, response));
 
             File.WriteAllBytes(Path.Combine(site.Site, "tsa.crl"), withCrl.Crl(site.Tsa.Certificate.SerialNumber));
             result = Verify(document, response);

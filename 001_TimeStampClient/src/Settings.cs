@@ -1,3 +1,6 @@
+using System;
+using System.Security.Cryptography;
+using System.Text;
 using Microsoft.Win32;
 
 namespace TimeStampClient
@@ -22,7 +25,8 @@ namespace TimeStampClient
                 softwareKey.SetValue("TsaUrl", settings.TsaUrl);
                 softwareKey.SetValue("RequiresAuthentication", settings.RequiresAuthentication);
                 softwareKey.SetValue("Username", settings.Username);
-                softwareKey.SetValue("Password", settings.Password);
+                // The password is kept encrypted for the current user (DPAPI), not as plain text.
+                softwareKey.SetValue("Password", Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(settings.Password), null, DataProtectionScope.CurrentUser)));
                 softwareKey.SetValue("RequiresPolicyOid", settings.RequiresPolicyOid);
                 softwareKey.SetValue("PolicyOid", settings.PolicyOid);
                 softwareKey.SetValue("IncludeNonce", settings.IncludeNonce);
@@ -46,7 +50,7 @@ namespace TimeStampClient
                 theSettings.TsaUrl = theKey.GetValue("TsaUrl").ToString();
                 theSettings.RequiresAuthentication = bool.Parse(theKey.GetValue("RequiresAuthentication").ToString());
                 theSettings.Username = theKey.GetValue("Username").ToString();
-                theSettings.Password = theKey.GetValue("Password").ToString();
+                theSettings.Password = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(theKey.GetValue("Password").ToString()), null, DataProtectionScope.CurrentUser));
                 theSettings.RequiresPolicyOid = bool.Parse(theKey.GetValue("RequiresPolicyOid").ToString());
                 theSettings.PolicyOid = theKey.GetValue("PolicyOid").ToString();
                 theSettings.IncludeNonce = bool.Parse(theKey.GetValue("IncludeNonce").ToString());

@@ -65,7 +65,7 @@ namespace TimeStampClient {
 				responseStatus = response.Status;
 				responseString = response.GetStatusString();
 
-				if ((value != 0) && (response.Status != 0))
+				if (((value != 0) || (response.TimeStampToken == null)) && (response.Status != 0))
 					throw new System.Exception("Invalid Time Stamp Response.\r\n\r\nStatus code: " + response.Status + "\r\nStatus info: " + response.GetStatusString());
 
 				TimeStampToken xTimeStampToken = response.TimeStampToken;
@@ -177,6 +177,16 @@ namespace TimeStampClient {
 
 				X509Crl crl = new X509Crl(Org.BouncyCastle.Asn1.X509.CertificateList.GetInstance(sequenceCRL));
 
+				// The list must be the issuer's: its name is compared and its signature checked with the key of the
+				// issuer that the chain finds (the certificate's own when it is self-signed); a failure throws.
+				X509Chain chain = new X509Chain();
+				chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+				chain.Build(certificate);
+				X509Certificate2 issuer = chain.ChainElements.Count > 1 ? chain.ChainElements[1].Certificate : certificate;
+				if (!crl.IssuerDN.Equivalent(tsaCertificate.IssuerDN))
+					return null;
+				crl.Verify(xCertificateParser.ReadCertificate(issuer.RawData).GetPublicKey());
+
 				Org.BouncyCastle.Utilities.Collections.ISet entries = crl.GetRevokedCertificates();
 
 				if (entries == null)
@@ -260,7 +270,8 @@ namespace TimeStampClient {
 						tsainfo.TSAName = tsainfo.TSACertificate.GetNameInfo(X509NameType.SimpleName, false);
 
 						try {
-							timestampCMS.CheckSignature(true);
+							// false: the signing certificate's chain and validity are checked with the signature.
+							timestampCMS.CheckSignature(false);
 
 							tsainfo.Integrity = true;
 						} catch (System.Exception ex) {
