@@ -142,7 +142,7 @@ namespace Security.Tests
             Assert.Equal(2, Granted().GetCertificates("Collection").GetMatches(null).Count);
             Assert.StartsWith("Time stamping response was signed correctly", new Browser().Get(site.Url("configuration.aspx")).Post("ButtonRunTest").Text("LabelInfo"));
 
-            site.Configure("CertificateLocation", "Microsoft Store", "CertificateThumbprint", "00" + thumbprint.Substring(2));
+            site.Configure("CertificateLocation", "Microsoft Store", "CertificateThumbprint", (thumbprint.StartsWith("00") ? "11" : "00") + thumbprint.Substring(2));
             Assert.Equal("TSA Response error.", Encoding.ASCII.GetString(SiteFixture.Body(site.Send("get.aspx", TimeStampServerTests.NewRequest().GetEncoded()))));
         }
 
