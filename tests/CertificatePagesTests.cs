@@ -117,7 +117,10 @@ namespace Security.Tests
         public void StoreCertificateIsPickedByThumbprintAndSignsWithItsChain()
         {
             TestCertificate ca = TestCertificate.Make("CN=Store CA", null, null, false);
-            TestCertificate tsa = TestCertificate.Make("CN=Store TSA", ca, null);
+            // Mono's key store drops a key whose private exponent takes fewer bytes than its modulus.
+            TestCertificate tsa;
+            do tsa = TestCertificate.Make("CN=Store TSA", ca, null);
+            while (((Org.BouncyCastle.Crypto.Parameters.RsaKeyParameters)tsa.Key.Private).Exponent.ToByteArray().Length < 256);
             File.WriteAllBytes(Path.Combine(site.Root, "store.pfx"), tsa.Pfx("store"));
             site.Run("certmgr", "-add -c CA " + Der(ca, site.Root, "ca.cer"));
             site.Run("certmgr", "-add -c My " + Der(tsa, site.Root, "store.cer"));
@@ -143,6 +146,15 @@ namespace Security.Tests
             Assert.StartsWith("Time stamping response was signed correctly", new Browser().Get(site.Url("configuration.aspx")).Post("ButtonRunTest").Text("LabelInfo"));
 
             site.Configure("CertificateLocation", "Microsoft Store", "CertificateThumbprint", (thumbprint.StartsWith("00") ? "11" : "00") + thumbprint.Substring(2));
+            Assert.Equal("TSA Response error.", Encoding.ASCII.GetString(SiteFixture.Body(site.Send("get.aspx", TimeStampServerTests.NewRequest().GetEncoded()))));
+
+            // After a PKCS#11 source, a store certificate without its key does not sign with the token.
+            Token("store", "2222", false);
+            ConfigurePkcs11("store", "2222");
+            Granted();
+            TestCertificate keyless = TestCertificate.Make("CN=Keyless TSA", ca, null);
+            site.Run("certmgr", "-add -c My " + Der(keyless, site.Root, "keyless.cer"));
+            site.Configure("CertificateLocation", "Microsoft Store", "CertificateThumbprint", new X509Certificate2(keyless.Certificate.GetEncoded()).Thumbprint);
             Assert.Equal("TSA Response error.", Encoding.ASCII.GetString(SiteFixture.Body(site.Send("get.aspx", TimeStampServerTests.NewRequest().GetEncoded()))));
         }
 

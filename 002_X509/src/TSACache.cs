@@ -72,9 +72,8 @@ public static class TSACertificateCache
                 Load(settings, key);
 
             // The PKCS11 signature is assigned to a static on the generator on every call, not
-            // only after a load, so each caller gets the cached token signer.
-            if (_pkcs11Signature != null)
-                CmsSignedDataGenerator.externalSignatureObject = _pkcs11Signature;
+            // only after a load, so each caller gets the cached token signer, or none.
+            CmsSignedDataGenerator.externalSignatureObject = _pkcs11Signature;
 
             cert = _cert;
             bcCertList = _bcCertList;
