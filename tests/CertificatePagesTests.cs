@@ -117,7 +117,7 @@ namespace Security.Tests
         public void StoreCertificateIsPickedByThumbprintAndSignsWithItsChain()
         {
             TestCertificate ca = TestCertificate.Make("CN=Store CA", null, null, false);
-            // Mono's key store drops a key whose private exponent takes fewer bytes than its modulus.
+            // Mono's store hands out no key whose private exponent takes fewer bytes than its modulus.
             TestCertificate tsa;
             do tsa = TestCertificate.Make("CN=Store TSA", ca, null);
             while (((Org.BouncyCastle.Crypto.Parameters.RsaKeyParameters)tsa.Key.Private).Exponent.ToByteArray().Length < 256);
