@@ -117,10 +117,11 @@ namespace Security.Tests
         public void StoreCertificateIsPickedByThumbprintAndSignsWithItsChain()
         {
             TestCertificate ca = TestCertificate.Make("CN=Store CA", null, null, false);
-            // Mono's store hands out no key whose private exponent takes fewer bytes than its modulus.
+            // Mono's store hands out no key with a private number shorter than its full length.
             TestCertificate tsa;
-            do tsa = TestCertificate.Make("CN=Store TSA", ca, null);
-            while (((Org.BouncyCastle.Crypto.Parameters.RsaKeyParameters)tsa.Key.Private).Exponent.ToByteArray().Length < 256);
+            Org.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters key;
+            do key = (Org.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters)(tsa = TestCertificate.Make("CN=Store TSA", ca, null)).Key.Private;
+            while (key.Exponent.BitLength < 2040 || new[] { key.P, key.Q, key.DP, key.DQ, key.QInv }.Any(number => number.BitLength < 1016));
             File.WriteAllBytes(Path.Combine(site.Root, "store.pfx"), tsa.Pfx("store"));
             site.Run("certmgr", "-add -c CA " + Der(ca, site.Root, "ca.cer"));
             site.Run("certmgr", "-add -c My " + Der(tsa, site.Root, "store.cer"));
