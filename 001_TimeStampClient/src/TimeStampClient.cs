@@ -179,13 +179,13 @@ namespace TimeStampClient {
 
 				// The list must be the issuer's: its name is compared and its signature checked with the key of the
 				// issuer that the chain finds (the certificate's own when it is self-signed); a failure throws.
+				if (!crl.IssuerDN.Equivalent(tsaCertificate.IssuerDN))
+					return null;
 				X509Chain chain = new X509Chain();
 				chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
 				chain.Build(certificate);
-				X509Certificate2 issuer = chain.ChainElements.Count > 1 ? chain.ChainElements[1].Certificate : certificate;
-				if (!crl.IssuerDN.Equivalent(tsaCertificate.IssuerDN))
-					return null;
-				crl.Verify(xCertificateParser.ReadCertificate(issuer.RawData).GetPublicKey());
+				Org.BouncyCastle.X509.X509Certificate issuer = chain.ChainElements.Count > 1 ? xCertificateParser.ReadCertificate(chain.ChainElements[1].Certificate.RawData) : tsaCertificate;
+				crl.Verify(issuer.GetPublicKey());
 
 				Org.BouncyCastle.Utilities.Collections.ISet entries = crl.GetRevokedCertificates();
 
