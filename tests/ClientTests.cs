@@ -197,8 +197,7 @@ namespace Security.Tests
             site.Configure("PFXFileName", "crl.pfx", "PFXPassword", "crl");
             response = TimeStamp(document);
             Assert.Contains("The timestamp is altered and it is not valid. The error message returned is: Certificate trust could not be established", Verify(document, response));
-            File.WriteAllBytes(Path.Combine(folder, "crl.cer"), withCrl.Certificate.GetEncoded());
-            site.Run("certmgr", "-add -c Trust " + Path.Combine(folder, "crl.cer"));
+            site.Trust(withCrl);
 
             File.WriteAllBytes(Path.Combine(site.Site, "tsa.crl"), withCrl.Crl());
             Assert.Contains("The TSA certificate is not revoked", Verify(document, response));

@@ -52,9 +52,7 @@ namespace Security.Tests
 
             Tsa = TestCertificate.Make("CN=Test TSA", null, null);
             File.WriteAllBytes(Data("tsa.pfx"), Tsa.Pfx(PfxPassword));
-            // This machine trusts the test TSA, so that its time-stamps verify with their chain.
-            File.WriteAllBytes(Path.Combine(Root, "tsa.cer"), Tsa.Certificate.GetEncoded());
-            Run("certmgr", "-add -c Trust " + Path.Combine(Root, "tsa.cer"));
+            Trust(Tsa);
             Configure();
 
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
@@ -130,6 +128,14 @@ namespace Security.Tests
                     throw new Exception(file + " " + arguments + ": " + output);
                 return output;
             }
+        }
+
+        // This machine trusts the certificate, so that the time-stamps it signs verify with their chain.
+        public void Trust(TestCertificate certificate)
+        {
+            string file = Path.Combine(Root, "trusted.cer");
+            File.WriteAllBytes(file, certificate.Certificate.GetEncoded());
+            Run("certmgr", "-add -c Trust " + file);
         }
 
         public string Data(string name)
