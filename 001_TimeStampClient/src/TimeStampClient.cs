@@ -60,17 +60,14 @@ namespace TimeStampClient {
 				response.Validate(xTimeStampRequest);
 
 				object failInfo = response.GetFailInfo();
-				int value = (failInfo == null) ? 0 : 1;
 
 				responseStatus = response.Status;
 				responseString = response.GetStatusString();
 
-				if (((value != 0) || (response.TimeStampToken == null)) && (response.Status != 0))
+				if (((failInfo != null) || (response.TimeStampToken == null)) && (response.Status != 0))
 					throw new System.Exception("Invalid Time Stamp Response.\r\n\r\nStatus code: " + response.Status + "\r\nStatus info: " + response.GetStatusString());
 
-				TimeStampToken xTimeStampToken = response.TimeStampToken;
-
-				return xTimeStampToken.GetEncoded();
+				return response.TimeStampToken.GetEncoded();
 			} catch (System.Exception ex) {
 				throw new System.Exception("Error on obtaining the TSA Response. Error: " + ex.Message);
 			}
@@ -95,7 +92,6 @@ namespace TimeStampClient {
 
 				WebResponse httpResponse = httpRequest.GetResponse();
 				Stream responseStream = httpResponse.GetResponseStream();
-				MemoryStream memoryStream = new MemoryStream();
 				byte[] buffer = new byte[4096];
 				byte[] responseBytes;
 				using (MemoryStream outStream = new MemoryStream()) {
@@ -118,9 +114,7 @@ namespace TimeStampClient {
 			try {
 				WebClient xWebClient = new WebClient();
 
-				byte[] data = xWebClient.DownloadData(url);
-
-				return data;
+				return xWebClient.DownloadData(url);
 			} catch {
 				return null;
 			}
@@ -250,7 +244,7 @@ namespace TimeStampClient {
 						tsainfo.Nonce = _UNAVAILABLE_;
 					}
 					try {
-						tsainfo.IsOrdered = (timestampToken.TimeStampInfo.IsOrdered).ToString();
+						tsainfo.IsOrdered = timestampToken.TimeStampInfo.IsOrdered.ToString();
 					} catch {
 						tsainfo.IsOrdered = _UNAVAILABLE_;
 					}
@@ -412,7 +406,6 @@ namespace TimeStampClient {
 
 				try {
 					Uri uri = new Uri(textBoxTsaUrl.Text);
-					string uristr = uri.ToString();
 				} catch (System.Exception ex) {
 					throw new System.Exception("Time Stamp Server URL ins invalid: " + ex.Message);
 				}
@@ -540,8 +533,8 @@ namespace TimeStampClient {
 
 				TimeSpan totalProcessSpan = endDate - startDate;
 
-				decimal dAverage = (decimal)totalProcessSpan.TotalMilliseconds / (decimal)requests;
-				decimal dNumStamps = ((decimal)(60 * 1000 * requests)) / (decimal)totalProcessSpan.TotalMilliseconds;
+				decimal dAverage = (decimal)totalProcessSpan.TotalMilliseconds / requests;
+				decimal dNumStamps = 60 * 1000 * requests / (decimal)totalProcessSpan.TotalMilliseconds;
 
 				labelInfo.Text += "\r\n\r\nTotal Time: " + totalProcessSpan.Minutes + "min. " + totalProcessSpan.Seconds + "sec. " + totalProcessSpan.Milliseconds + "ms." +
 					"\r\nAverage: " + decimal.Round(dAverage, 0, MidpointRounding.AwayFromZero) + " ms. per stamp" +
