@@ -449,8 +449,7 @@ public class ApplyTimestamp : System.Web.UI.Page
             Response.AppendHeader("Content-Disposition", "attachment;filename=Response.tsr");
             // Rebuilds the bytes stored by ButtonApplyTimestamp_Click. If the field is empty, an
             // empty file is sent.
-            Byte[] bToS = Convert.FromBase64String(this.HiddenFieldTSA.Value);
-            Response.BinaryWrite(bToS);
+            Response.BinaryWrite(Convert.FromBase64String(this.HiddenFieldTSA.Value));
             Response.Flush(); Response.SuppressContent = true; // Mono goes on rendering the page after End
             Response.End();
         }

@@ -170,7 +170,7 @@ public static class TSAUserCounters
             CredEntry e;
             if (!_credCache.TryGetValue(key, out e))
             {
-                e = new TSAUserCounters.CredEntry();
+                e = new CredEntry();
                 _credCache[key] = e;
             }
 

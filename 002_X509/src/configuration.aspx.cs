@@ -152,7 +152,6 @@ public class Configuration : System.Web.UI.Page
             WebResponse myResponse = myRequest.GetResponse();
             Stream responseStream = myResponse.GetResponseStream();
 
-            MemoryStream ms = new MemoryStream();
             byte[] receiveBuffer = new byte[4096];
 
             byte[] content;
