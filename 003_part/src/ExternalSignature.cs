@@ -336,7 +336,7 @@ internal sealed class Pkcs11SignerSession : IDisposable
         var objHandles = _session.FindAllObjects(publicObjectAttributes);
 
         byte[] ecPrivateKeyId = null;
-        foreach (IObjectHandle privateKey in objHandles)
+        foreach (IObjectHandle certificateHandle in objHandles)
         {
             List<CKA> attributes = new List<CKA>
             {
@@ -344,15 +344,15 @@ internal sealed class Pkcs11SignerSession : IDisposable
                 CKA.CKA_ID
             };
 
-            List<IObjectAttribute> privateKeyAttributes = _session.GetAttributeValue(privateKey, attributes);
+            List<IObjectAttribute> certificateAttributes = _session.GetAttributeValue(certificateHandle, attributes);
             // Attribute values come back in the requested order: index 0 is CKA_VALUE, index 1 is
             // CKA_ID.
-            X509Certificate2 certificate = new X509Certificate2(privateKeyAttributes[0].GetValueAsByteArray());
+            X509Certificate2 certificate = new X509Certificate2(certificateAttributes[0].GetValueAsByteArray());
             // The first certificate with a matching thumbprint wins; its CKA_ID is then the link
             // to the private key.
             if (certificate.Thumbprint == _certThumbprint)
             {
-                ecPrivateKeyId = privateKeyAttributes[1].GetValueAsByteArray();
+                ecPrivateKeyId = certificateAttributes[1].GetValueAsByteArray();
                 break;
             }
         }

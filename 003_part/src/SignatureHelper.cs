@@ -88,7 +88,7 @@ public class SignatureHelper
             {          
                 rsaCrypto = certificate.PrivateKey as RSACryptoServiceProvider;
 
-                return rsaCrypto.SignData(message, (String)algorithm.Value);
+                return rsaCrypto.SignData(message, algorithm.Value);
             }
             catch (Exception e)
             {
@@ -101,13 +101,11 @@ public class SignatureHelper
                     cmsSigner.DigestAlgorithm = new Oid(algorithm);
                     signedCms.ComputeSignature(cmsSigner, false);
 
-                    Byte[] overXades = signedCms.Encode();
+                    Byte[] encodedSignedCms = signedCms.Encode();
 
-                    Org.BouncyCastle.Cms.CmsSignedData bcSignedData = new Org.BouncyCastle.Cms.CmsSignedData(overXades);
+                    Org.BouncyCastle.Cms.CmsSignedData bcSignedData = new Org.BouncyCastle.Cms.CmsSignedData(encodedSignedCms);
 
                     Org.BouncyCastle.Cms.SignerInformationStore bcSigners = bcSignedData.GetSignerInfos();
-
-                    Byte[] signature = null;
 
                     Org.BouncyCastle.Cms.SignerInformation bcSigner=null;
 
@@ -117,9 +115,7 @@ public class SignatureHelper
                         break;
                     }
 
-                    signature = bcSigner.GetSignature();
-
-                    return signature;
+                    return bcSigner.GetSignature();
                 }
                 catch (Exception e1)
                 {
