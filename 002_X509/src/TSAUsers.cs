@@ -125,29 +125,29 @@ public class TSAUsers
             {
                 XmlElement xmlelemUser = xmldoc.CreateElement("user");
 
-                XmlElement xmlelemUserName = xmldoc.CreateElement(UserName);
-                xmlelemUserName.InnerText = user.UserName.Trim();
-                xmlelemUser.AppendChild(xmlelemUserName);
+                XmlElement xmlelemField = xmldoc.CreateElement(UserName);
+                xmlelemField.InnerText = user.UserName.Trim();
+                xmlelemUser.AppendChild(xmlelemField);
 
-                xmlelemUserName = xmldoc.CreateElement(Password);
-                xmlelemUserName.InnerText = user.Password;
-                xmlelemUser.AppendChild(xmlelemUserName); 
+                xmlelemField = xmldoc.CreateElement(Password);
+                xmlelemField.InnerText = user.Password;
+                xmlelemUser.AppendChild(xmlelemField); 
 
-                xmlelemUserName = xmldoc.CreateElement(NumberOfRequests);
-                xmlelemUserName.InnerText = user.NumberOfRequests.ToString();
-                xmlelemUser.AppendChild(xmlelemUserName);
+                xmlelemField = xmldoc.CreateElement(NumberOfRequests);
+                xmlelemField.InnerText = user.NumberOfRequests.ToString();
+                xmlelemUser.AppendChild(xmlelemField);
 
-                xmlelemUserName = xmldoc.CreateElement(MaximumNumberOfRequests);
-                xmlelemUserName.InnerText = user.MaximumNumberOfRequests.ToString();
-                xmlelemUser.AppendChild(xmlelemUserName);
+                xmlelemField = xmldoc.CreateElement(MaximumNumberOfRequests);
+                xmlelemField.InnerText = user.MaximumNumberOfRequests.ToString();
+                xmlelemUser.AppendChild(xmlelemField);
 
-                xmlelemUserName = xmldoc.CreateElement(IsActive);
-                xmlelemUserName.InnerText = user.IsActive.ToString();
-                xmlelemUser.AppendChild(xmlelemUserName);
+                xmlelemField = xmldoc.CreateElement(IsActive);
+                xmlelemField.InnerText = user.IsActive.ToString();
+                xmlelemUser.AppendChild(xmlelemField);
 
-                xmlelemUserName = xmldoc.CreateElement(CreationDate);
-                xmlelemUserName.InnerText = user.CreationDate.Ticks.ToString() ;
-                xmlelemUser.AppendChild(xmlelemUserName);
+                xmlelemField = xmldoc.CreateElement(CreationDate);
+                xmlelemField.InnerText = user.CreationDate.Ticks.ToString() ;
+                xmlelemUser.AppendChild(xmlelemField);
 
                 configNode.AppendChild(xmlelemUser);
             }

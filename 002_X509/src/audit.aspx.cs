@@ -86,7 +86,7 @@ public class Audit : System.Web.UI.Page
                             // parts[0]: Date/Time
                             // parts[1]: IP
                             // parts[2]: Event
-                            // parts[3]: Username
+                            // parts[3]: Message
 
                             logEntries.Add(new TSALogEntries(lineNumber++.ToString() + ".", parts[0], parts[1], parts[3], parts[2]));
                         }
